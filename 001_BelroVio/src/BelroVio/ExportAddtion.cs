@@ -28,7 +28,7 @@ namespace BelroVio
         HashSet<ElementId> m_FoundElementsID;
 
         private Options m_expOpt;
-        private QuadeZo m_QuadeZo;
+        private QuadeZo.QuadeZo m_QuadeZo;
         private int m_nFaceIndex;
 
         NorsavanFaceAndPolymesh m_FaceAndPolymesh;
@@ -196,7 +196,7 @@ namespace BelroVio
             // Face indices restart at 0 for each element, so index numbering is per element.
             m_nFaceIndex = 0;
 
-            m_QuadeZo = new QuadeZo();
+            m_QuadeZo = new QuadeZo.QuadeZo();
             m_QuadeZo.m_elementId = ele.Id;
             return RenderNodeAction.Proceed;
         }

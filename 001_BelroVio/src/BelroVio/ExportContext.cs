@@ -31,7 +31,7 @@ namespace BelroVio
         //解析出来的数据，暂时保存在此
         public static NorsavanManagerElementGroup m_ManagerElementGroup = null;
 
-        QuadeZo m_QuadeZo;
+        QuadeZo.QuadeZo m_QuadeZo;
         NorsavanFaceAndPolymesh m_FaceAndPolymesh;
 
 
@@ -226,7 +226,7 @@ namespace BelroVio
                     {
                         // An element with a line pattern override starts with a type 4 line node;
                         // the next branch keeps this QuadeZo if the element is new.
-                        m_QuadeZo = new QuadeZo();
+                        m_QuadeZo = new QuadeZo.QuadeZo();
                         // 类别的线条(此处是否属于线性，还是类别线信息)
                         NorsavanMaterialNode m_MaterialNode = new NorsavanMaterialNode();
                         m_MaterialNode.materialType = NorsavanMaterialNode.MaterialType.Line;
@@ -276,7 +276,7 @@ namespace BelroVio
                 tempQuadeZoGroup = m_ManagerElementGroup.m_listElementGroups[tempID];
             }
 
-            QuadeZo temp;
+            QuadeZo.QuadeZo temp;
             tempQuadeZoGroup.m_DictQuadeZo.TryGetValue(elementId, out temp);
 
             // An element visited again (for example through a second link instance) reuses its
@@ -285,7 +285,7 @@ namespace BelroVio
             {
                 if (m_QuadeZo == null)
                 {
-                    m_QuadeZo = new QuadeZo();
+                    m_QuadeZo = new QuadeZo.QuadeZo();
                 }
 
                 m_QuadeZo.m_elementId = ele.Id;
@@ -311,7 +311,7 @@ namespace BelroVio
 
                 if (tempQuadeZoGroup.m_DicSymbol.ContainsKey(symbolId))
                 {
-                    QuadeZo tempBoseElement = tempQuadeZoGroup.m_DicSymbol[symbolId];
+                    QuadeZo.QuadeZo tempBoseElement = tempQuadeZoGroup.m_DicSymbol[symbolId];
 
                     // Copies share data only when the first one actually has materials or meshes;
                     // otherwise the element is skipped with no data.
@@ -320,7 +320,7 @@ namespace BelroVio
                         m_QuadeZo.m_bSymbol = true;
                         if (tempBoseElement.m_listSybolElement == null)
                         {
-                            tempBoseElement.m_listSybolElement = new List<QuadeZo>();
+                            tempBoseElement.m_listSybolElement = new List<QuadeZo.QuadeZo>();
                         }
                         tempBoseElement.m_listSybolElement.Add(m_QuadeZo);
                     }

@@ -773,7 +773,7 @@ namespace QuadeZo
 
                 if (m_mainWindow.state == Main.State.Exit)
                     return false;
-                else if (m_mainWindow.state == Main.State.ReLogin)
+                else if (m_mainWindow.state == Main.State.Logout)
                 {
                     // Signing in again disables auto-login, so the login window actually asks for
                     // credentials. The recursion repeats the whole flow, including the resume
