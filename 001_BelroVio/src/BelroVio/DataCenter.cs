@@ -120,6 +120,31 @@ namespace BelroVio
         }
 
         /// <summary>
+        /// 写入导出标记文件 Stamp.json（模型、视图、版本、时间、导出选项）
+        /// </summary>
+        public static void StampMarker(Autodesk.Revit.UI.UIApplication uiApp)
+        {
+            Newtonsoft.Json.Linq.JObject stamp = new Newtonsoft.Json.Linq.JObject();
+            stamp.Add("modelName", modelName);
+            stamp.Add("view3D", cur3DViewName);
+            stamp.Add("versionNumber", uiApp.Application.VersionNumber);
+            stamp.Add("time", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            stamp.Add("localExport", m_bIsLocalExprot);
+            stamp.Add("spaceTree", INIMethod.INIHelper.GetIniKeyValue("文件属性", "空间树", "") == "true");
+            stamp.Add("disciplineTree", INIMethod.INIHelper.GetIniKeyValue("文件属性", "专业树", "") == "true");
+            stamp.Add("systemTree", INIMethod.INIHelper.GetIniKeyValue("文件属性", "系统树", "") == "true");
+            stamp.Add("grid", INIMethod.INIHelper.GetIniKeyValue("文件属性", "轴网", "") == "true");
+            stamp.Add("planView", INIMethod.INIHelper.GetIniKeyValue("文件属性", "平面视图", "") == "true");
+            stamp.Add("texture", INIMethod.INIHelper.GetIniKeyValue("文件属性", "纹理贴图", "") == "true");
+            stamp.Add("cadLink", INIMethod.INIHelper.GetIniKeyValue("文件属性", "CAD链接文件", "") == "true");
+            stamp.Add("levelSettingOption1", levelSettingOption1);
+            stamp.Add("levelSettingOption2", levelSettingOption2);
+            stamp.Add("levelSettingOption3", levelSettingOption3);
+            stamp.Add("levelSettingOffset", levelSettingOffset);
+            File.WriteAllText(Path.Combine(TmpOutputDir, "Stamp.json"), stamp.ToString(Newtonsoft.Json.Formatting.None));
+        }
+
+        /// <summary>
         /// 导出结束
         /// </summary>
         public static void ExprotFinish()

@@ -82,12 +82,12 @@ namespace GalveVan
                 string strItemName = PlanView.Title + "-" + PlanView.Id.ToString();
 
                 strItemName = FilterPath(strItemName);
-                strItemName.TrimStart('-');
+                strItemName = strItemName.TrimStart('-');
 
                 // A view is skipped when its position is within the first m_nSmallStep views or
                 // its DWG already exists. With the default of -1 nothing is skipped by position,
                 // because m_nIndex starts at 0.
-                if (m_nIndex <= m_nSmallStep || File.Exists(FilePath + "\\" + strItemName + ".dwg"))
+                if (m_nIndex < m_nSmallStep || File.Exists(FilePath + "\\" + strItemName + ".dwg"))
                 {
                     // Skipped views still advance the counter, so group numbers and the
                     // every-tenth upload points stay aligned with a run that exported them.

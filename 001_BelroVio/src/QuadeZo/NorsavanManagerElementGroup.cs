@@ -614,7 +614,7 @@ namespace QuadeZo
 
                     if (doorElement.Category != null)
                     {
-                        RevitProcedureCollect.Instance.AddElement((BuiltInCategory)doorElement.Category.GetHashCode(), ExportMonitor.GetDisplayId(doorElement.Id));
+                        RevitProcedureCollect.Instance.AddElement((BuiltInCategory)doorElement.Category.GetHashCode(), ExportMonitor.GetDisplayId(doorElement.Id, false));
                     }
                     try
                     {
@@ -634,7 +634,7 @@ namespace QuadeZo
                         {
                             //不是父组件，直接进行归属操作
                             ElementId baseLevelIdForElement = RevitLevelCollect.Instance.GetBaseLevelIdForElement(doorElement);
-                            if ((baseLevelIdForElement != null) && !RevitLevelCollect.Instance.AddElementToLevel(baseLevelIdForElement, NorsavanComponent.GetCategoryName(doorElement), ExportMonitor.GetDisplayId(doorElement.Id), doorElement.Name))
+                            if ((baseLevelIdForElement != null) && !RevitLevelCollect.Instance.AddElementToLevel(baseLevelIdForElement, NorsavanComponent.GetCategoryName(doorElement), ExportMonitor.GetDisplayId(doorElement.Id, false), doorElement.Name))
                             {
                                 throw new Exception(doorElement.Name);
                             }
@@ -658,7 +658,7 @@ namespace QuadeZo
                                     str3 = element3.Category.Name;
                                 }
                                 name = str + name;
-                                if (!RevitLevelCollect.Instance.AddElementToLevel(id3, str3, ExportMonitor.GetDisplayId(doorElement.Id), name))
+                                if (!RevitLevelCollect.Instance.AddElementToLevel(id3, str3, ExportMonitor.GetDisplayId(doorElement.Id, false), name))
                                 {
                                     throw new Exception(doorElement.Name);
                                 }

@@ -62,6 +62,7 @@ namespace QuadeZo
 
             /**初始化导出模型树相应的属性**/
             Init3DExportTree();
+            InitPlaneExportTree();
             /**登录软件首页**/
             if (!Login())
                 return Result.Succeeded;
@@ -71,8 +72,9 @@ namespace QuadeZo
                 if (!needContinue)
                 {
                     // Fresh export: view ids and settings come from the main window. The model
-                    // name is also saved to the INI so a later resume can reuse it.
+                    // name is saved to the INI after InitExprot, so a later resume can reuse it.
                     DataCenter.exportViewIds = m_mainWindow.elementIds;
+                    BralaVo.NorsavanMaterial.s_IsExportModelTextrue = m_mainWindow.IsExportModelTextrue;
                     InitExportSetting();
                     DataCenter.exportViewIds3D = m_mainWindow.elementIds3D;
                     //获取ini中平面细节级别，设置
@@ -81,7 +83,6 @@ namespace QuadeZo
                         View view3d = m_doc.GetElement(new ElementId(v)) as View;
                         string detailLevel = m_mainWindow.DetailLevelStr;
                     }
-                    INIMethod.INIHelper.WriteIniKey("文件属性", "模型名称", m_mainWindow.modelName.Text);
                 }
                 else
                 {
@@ -113,6 +114,8 @@ namespace QuadeZo
                 {
                     View view3d = m_doc.GetElement(new ElementId(v)) as View;
                     InitExprot(view3d, m_exprotType == BelroVio.Common.ThreadUpload.ExprotType.ContinueExport);
+                    if (!needContinue)
+                        INIMethod.INIHelper.WriteIniKey("文件属性", "模型名称", m_mainWindow.modelName.Text);
                     //确定三维场景循环到第几个三维视图了
                     for (int n = 0; n < DataCenter.exportViewIds3D.Count; n++)
                     {
@@ -340,6 +343,7 @@ namespace QuadeZo
 
             /**初始化导出模型树相应的属性**/
             Init3DExportTree();
+            InitPlaneExportTree();
             /**登录软件首页**/
             if (!LocalMainWindowLogin())
                 return Result.Succeeded;
@@ -974,6 +978,7 @@ namespace QuadeZo
             string bexportCAD = (string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "平面视图", "");
             if (bexportCAD != "true")
                 return;
+            DataCenter.ExportPlanView(nSmallStep);
         }
 
         private void ExprotModelTree()

@@ -1,0 +1,25 @@
+namespace BelroVio.Model
+{
+    /// <summary>
+    /// 导出记录的一行。ToDataTable 按公共属性生成列，所以 key 和颜色只作字段保存。
+    /// </summary>
+    public class ExportLog
+    {
+        public string ModelName { get; set; }
+        public string ModelSize { get; set; }
+        public string ModelDate { get; set; }
+        public string Status { get; set; }
+        public string ModelKey;
+        public string Color;
+
+        public ExportLog(string modelName, string modelSize, string modelKey, string timestamp, string statusText, string colorHex)
+        {
+            ModelName = modelName;
+            ModelSize = modelSize;
+            ModelKey = modelKey;
+            ModelDate = timestamp;
+            Status = statusText;
+            Color = colorHex;
+        }
+    }
+}

@@ -1,2 +1,0 @@
-// A stand-in for the host's API (Revit): placeholder until the stand-in is written.
-namespace Autodesk.Revit.DB { }
