@@ -1,0 +1,54 @@
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using INIMethod;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// Stamp.ini, the export's state file, read back the way the resume (ThreadUpload, QuadeZoExport) reads it.
+    /// </summary>
+    public class ExportStateTests
+    {
+        internal static string NewDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "BelroVioTests", Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        [Fact]
+        public void StampIni_ReadsBackAsTheResumeReadsIt()
+        {
+            string dir = NewDir();
+            INIHelper.CreateFile(dir);
+            Assert.False(File.Exists(Path.Combine(dir, "Stamp.ini")));
+
+            INIHelper.WriteIniKey("文件属性", "模型Key", "k1");
+            INIHelper.WriteIniKey("文件属性", "三维场景-12", "false");
+            INIHelper.WriteIniKey("单文件", @"geometries\geometries-0.json", "false");
+            INIHelper.WriteIniKey("PlanViews_3", "a.dwg", "false");
+            INIHelper.WriteIniKey("文件属性", "三维场景-12", "true");
+
+            Assert.True(File.Exists(Path.Combine(dir, "Stamp.ini")));
+            Assert.Equal("k1", INIHelper.GetIniKeyValue("文件属性", "模型key"));
+            Assert.Equal("false", INIHelper.GetIniKeyValue("单文件", @"GEOMETRIES\geometries-0.json", ""));
+            Assert.Equal("", INIHelper.GetIniKeyValue("文件属性", "模型名称"));
+            Assert.Equal("x", INIHelper.GetIniKeyValue("无此节", "模型Key", "x"));
+            Assert.Equal(new[] { "文件属性", "单文件", "PlanViews_3" }, INIHelper.GetAllSectionNames());
+            Assert.Equal(new[] { "模型Key=k1", "三维场景-12=true" }, INIHelper.GetINISection("文件属性"));
+        }
+
+        [Fact]
+        public void StampIni_KeepsEveryKeyWrittenFromSeveralThreads()
+        {
+            INIHelper.CreateFile(NewDir());
+            Parallel.For(0, 40, i => INIHelper.WriteIniKey("单文件", "f" + i, "false"));
+            Assert.Equal(40, INIHelper.GetINISection("单文件").Length);
+            Assert.All(Enumerable.Range(0, 40), i => Assert.Equal("false", INIHelper.GetIniKeyValue("单文件", "F" + i)));
+        }
+    }
+}
