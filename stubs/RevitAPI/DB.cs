@@ -30,14 +30,9 @@ namespace Autodesk.Revit.DB
 
     public class AddInId
     {
-        private readonly Guid m_guid;
-
         public AddInId(Guid guid)
         {
-            m_guid = guid;
         }
-
-        public Guid GetGUID() => m_guid;
     }
 
     // The numbers are the stand-in's own.

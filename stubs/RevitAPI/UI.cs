@@ -133,9 +133,7 @@ namespace Autodesk.Revit.UI
         public string AssemblyName { get; set; }
         public string ClassName { get; set; }
         public string AvailabilityClassName { get; set; }
-        public object Image { get; set; }
         public object LargeImage { get; set; }
-        public object ToolTipImage { get; set; }
     }
 
     /// <summary>
