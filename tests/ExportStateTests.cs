@@ -50,5 +50,19 @@ namespace Tests
             Assert.Equal(40, INIHelper.GetINISection("单文件").Length);
             Assert.All(Enumerable.Range(0, 40), i => Assert.Equal("false", INIHelper.GetIniKeyValue("单文件", "F" + i)));
         }
+
+        [Fact]
+        public void EachViewsPass_ForgetsTheMaterialsAndTypesTheLastPassWrote()
+        {
+            QuadeZo.QuadeZoGroup.materialID["m1"] = true;
+            BralaVo.NorsavanMaterial.s_MaterialIDSet.Add("m1");
+            BralaVo.NorsavanComponent.m_listSymbol.Add(new Autodesk.Revit.DB.ElementId(7));
+
+            new QuadeZo.NorsavanManagerElementGroup(new Autodesk.Revit.DB.Document()).initStatic();
+
+            Assert.Empty(QuadeZo.QuadeZoGroup.materialID);
+            Assert.Empty(BralaVo.NorsavanMaterial.s_MaterialIDSet);
+            Assert.Empty(BralaVo.NorsavanComponent.m_listSymbol);
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -14,6 +15,10 @@ namespace BelroVio
     {
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
+            ExportMonitor.finishedWindow = null;
+            DataCenter.cur3DViewNo = 0;
+            DataCenter.exportViewIds = new List<int>();
+            DataCenter.exportViewIds3D = new List<int>();
             DataCenter.m_bIsLocalExprot = false;
             DataCenter.m_document = commandData.Application.ActiveUIDocument.Document;
             return new QuadeZoExport(commandData).ExecuteExprot();

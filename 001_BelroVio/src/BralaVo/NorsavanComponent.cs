@@ -33,8 +33,8 @@ namespace BralaVo
 
         #region SymbolProperty
         /// <summary>
-        /// Types whose properties were already read. It is static, so each type's properties are
-        /// exported once per run, by the first element of that type.
+        /// Types whose properties were already read. It is static and cleared by initStatic, so
+        /// each type's properties are exported once per pass, by the first element of that type.
         /// </summary>
         public static List<ElementId> m_listSymbol = new List<ElementId>();
         public Element m_element;

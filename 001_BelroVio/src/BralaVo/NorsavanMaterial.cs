@@ -114,7 +114,8 @@ namespace BralaVo
         }
 
         /// <summary>
-        /// Copies the diffuse bitmap of the material's appearance asset into texture/.
+        /// Copies the diffuse bitmap of the material's appearance asset into texture/ and lists it
+        /// in the current group's INI section, so the upload thread sends it too.
         /// </summary>
         private void ReadTexture(Material material)
         {
@@ -135,6 +136,7 @@ namespace BralaVo
                 return;
             }
             File.Copy(strSource, Path.Combine(DataCenter.TmpOutputDir, "texture", strName), true);
+            INIMethod.INIHelper.WriteIniKey(NorsavanManagerElementGroup.s_strGroupName, Path.Combine("texture", strName), "false");
             m_strTexture = strName;
         }
 

@@ -96,6 +96,9 @@ namespace QuadeZo
             NorsavanMaterial.s_MaterialWriter = null;
             NorsavanNode.s_NodeWriter = null;
             NorsavanProperty.s_PropertyWriter = null;
+            QuadeZoGroup.materialID.Clear();
+            NorsavanMaterial.s_MaterialIDSet.Clear();
+            NorsavanComponent.m_listSymbol.Clear();
         }
 
         /// <summary>
@@ -331,8 +334,8 @@ namespace QuadeZo
         }
 
         /// <summary>
-        /// Static across groups and passes, so each material id is fully read only once per
-        /// process. Later duplicates get m_bContinu = false.
+        /// Static across groups and cleared by initStatic, so each material id is fully read only
+        /// once per pass. Later duplicates get m_bContinu = false.
         /// </summary>
         public static Dictionary<string, bool> materialID = new Dictionary<string, bool>();
 
