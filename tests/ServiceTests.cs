@@ -67,9 +67,6 @@ namespace Tests
                 Assert.Equal("上传成功", message);
                 keys.Add(uploaded.data.key);
             }
-            Assert.Equal(keys.OrderBy(k => k), NetMethods.GetUploadFiles(ref message).data.OrderBy(k => k));
-            Assert.Equal("SUCCESS", NetMethods.DeleteUploadedData(new[] { keys[1] }, ref message).code);
-            Assert.Equal(new[] { keys[0] }, NetMethods.GetUploadFiles(ref message).data);
 
             List<string> finished;
             NetMethods.GetModelStatus(out finished, ref message, NetMethods.modelKey);

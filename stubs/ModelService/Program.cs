@@ -19,8 +19,6 @@ namespace ModelService
     {
         private class StoredFile
         {
-            public string Name;
-            public string FileId;
             public byte[] Data;
         }
 
@@ -36,7 +34,6 @@ namespace ModelService
             public Dictionary<string, int> Groups = new Dictionary<string, int>();
         }
 
-        private readonly int m_port;
         private readonly string m_updatesDir;
         private readonly HttpListener m_listener = new HttpListener();
         private readonly object m_lock = new object();
@@ -47,9 +44,7 @@ namespace ModelService
 
         public Server(int port, string updatesDir)
         {
-            m_port = port;
             m_updatesDir = updatesDir;
-            // users.json sits beside this assembly (CodeBase survives shadow copying by test runners).
             string dir = Path.GetDirectoryName(new Uri(typeof(Server).Assembly.CodeBase).LocalPath);
             m_config = JObject.Parse(File.ReadAllText(Path.Combine(dir, "users.json"), Encoding.UTF8));
             m_listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -203,8 +198,7 @@ namespace ModelService
                     }).ToArray();
                     Reply(ctx, "SUCCESS", "查询成功", list);
                 }
-                else if (route == "POST files" || route == "GET files" || route == "DELETE files"
-                    || route == "POST parses" || route == "GET status" || route == "POST cancel")
+                else if (route == "POST files" || route == "POST parses" || route == "GET status" || route == "POST cancel")
                 {
                     ModelCall(ctx, route, owner, db);
                 }
@@ -252,23 +246,10 @@ namespace ModelService
                             return;
                         }
                         string fileKey = Guid.NewGuid().ToString("N");
-                        model.Files[fileKey] = new StoredFile
-                        {
-                            Name = form["file"].FileName,
-                            FileId = form.ContainsKey("fileId") ? form["fileId"].Text : "",
-                            Data = form["file"].Data
-                        };
+                        model.Files[fileKey] = new StoredFile { Data = form["file"].Data };
                         Reply(ctx, "SUCCESS", "上传成功", new { key = fileKey });
                         return;
                     }
-                case "GET files":
-                    Reply(ctx, "SUCCESS", "查询成功", model.Files.Keys.ToArray());
-                    return;
-                case "DELETE files":
-                    foreach (var f in body["files"] ?? new JArray())
-                        model.Files.Remove((string)f);
-                    Reply(ctx, "SUCCESS", "删除成功", null);
-                    return;
                 case "POST parses":
                     {
                         string type = (string)body["type"];
@@ -373,7 +354,6 @@ namespace ModelService
 
         private class Part
         {
-            public string FileName;
             public byte[] Data;
             public string Text { get { return Encoding.UTF8.GetString(Data); } }
         }
@@ -417,12 +397,11 @@ namespace ModelService
                     break;
                 string headers = Encoding.UTF8.GetString(body, start, headEnd - start);
                 var name = Regex.Match(headers, "(?:^|;)\\s*name=\"?([^\";\\r\\n]*)\"?", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-                var fileName = Regex.Match(headers, "(?:^|;)\\s*filename=\"?([^\";\\r\\n]*)\"?", RegexOptions.IgnoreCase | RegexOptions.Multiline);
                 int dataStart = headEnd + blank.Length;
                 var data = new byte[next - dataStart];
                 Buffer.BlockCopy(body, dataStart, data, 0, data.Length);
                 if (name.Success)
-                    parts[name.Groups[1].Value] = new Part { FileName = fileName.Success ? fileName.Groups[1].Value : null, Data = data };
+                    parts[name.Groups[1].Value] = new Part { Data = data };
                 pos = next + delim.Length;
             }
             return parts;

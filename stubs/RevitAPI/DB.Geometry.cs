@@ -38,7 +38,6 @@ namespace Autodesk.Revit.DB
         public XYZ Normalize() => IsZeroLength() ? Zero : this / GetLength();
         public double DotProduct(XYZ v) => X * v.X + Y * v.Y + Z * v.Z;
         public XYZ CrossProduct(XYZ v) => new XYZ(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
-        public double DistanceTo(XYZ p) => (this - p).GetLength();
         public double AngleTo(XYZ v) => Math.Acos(Math.Max(-1, Math.Min(1, Normalize().DotProduct(v.Normalize()))));
         public bool IsAlmostEqualTo(XYZ v) => IsAlmostEqualTo(v, Tolerance);
         public bool IsAlmostEqualTo(XYZ v, double tolerance) => Math.Abs(X - v.X) <= tolerance && Math.Abs(Y - v.Y) <= tolerance && Math.Abs(Z - v.Z) <= tolerance;
@@ -236,26 +235,19 @@ namespace Autodesk.Revit.DB
 
     public class GeometryInstance : GeometryObject
     {
-        public GeometryInstance(ElementType symbol, GeometryElement symbolGeometry)
-        {
-            Symbol = symbol;
-            SymbolGeometry = symbolGeometry;
-        }
-
         public ElementType Symbol { get; private set; }
         public GeometryElement SymbolGeometry { get; private set; }
     }
 
     /// <summary>
-    /// Made of faces; its edges are those of the faces' triangles.
+    /// Made of faces; it counts three edges for each triangle of its faces.
     /// </summary>
     public class Solid : GeometryObject
     {
         public Solid(params Face[] faces)
         {
             Faces = new FaceArray(faces);
-            int edges = faces.Where(f => f.Mesh != null).Sum(f => Enumerable.Range(0, f.Mesh.NumTriangles).SelectMany(t => f.Mesh.get_Triangle(t).Edges()).Distinct().Count());
-            Edges = new EdgeArray { Size = edges };
+            Edges = new EdgeArray { Size = faces.Where(f => f.Mesh != null).Sum(f => 3 * f.Mesh.NumTriangles) };
         }
 
         public FaceArray Faces { get; private set; }
@@ -344,7 +336,5 @@ namespace Autodesk.Revit.DB
 
         internal double Area() => (Vertex(1) - Vertex(0)).CrossProduct(Vertex(2) - Vertex(0)).GetLength() / 2;
         private XYZ Vertex(int index) => m_mesh.Vertices[m_indices[index]];
-
-        internal IEnumerable<Tuple<int, int>> Edges() => Enumerable.Range(0, 3).Select(i => Tuple.Create(Math.Min(m_indices[i], m_indices[(i + 1) % 3]), Math.Max(m_indices[i], m_indices[(i + 1) % 3])));
     }
 }

@@ -93,7 +93,6 @@ namespace Autodesk.Revit.DB.Structure
 {
     public enum StructuralType
     {
-        NonStructural
     }
 }
 

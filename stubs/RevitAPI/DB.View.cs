@@ -44,8 +44,6 @@ namespace Autodesk.Revit.DB
     /// </summary>
     public class View : Element
     {
-        private readonly Dictionary<ElementId, OverrideGraphicSettings> m_overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
-
         public string Title { get; set; }
         public bool CanBePrinted { get; set; } = true;
         public DisplayStyle DisplayStyle { get; set; } = DisplayStyle.Shading;
@@ -54,23 +52,14 @@ namespace Autodesk.Revit.DB
 
         public ICollection<ElementId> GetDependentViewIds() => DependentViewIds.ToArray();
 
-        public OverrideGraphicSettings GetCategoryOverrides(ElementId categoryId)
-        {
-            OverrideGraphicSettings settings;
-            return m_overrides.TryGetValue(categoryId, out settings) ? settings : new OverrideGraphicSettings();
-        }
-
-        public void SetCategoryOverrides(ElementId categoryId, OverrideGraphicSettings settings) => m_overrides[categoryId] = settings;
+        public OverrideGraphicSettings GetCategoryOverrides(ElementId categoryId) => new OverrideGraphicSettings();
     }
 
     public class View3D : View
     {
-        private BoundingBoxXYZ m_sectionBox = new BoundingBoxXYZ();
-
         public bool IsSectionBoxActive { get; set; }
 
-        public BoundingBoxXYZ GetSectionBox() => m_sectionBox;
-        public void SetSectionBox(BoundingBoxXYZ box) => m_sectionBox = box;
+        public BoundingBoxXYZ GetSectionBox() => new BoundingBoxXYZ();
     }
 
     public class ViewPlan : View

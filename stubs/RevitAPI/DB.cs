@@ -69,9 +69,7 @@ namespace Autodesk.Revit.DB
 
     public enum BuiltInParameterGroup
     {
-        INVALID,
-        PG_CONSTRAINTS,
-        PG_IDENTITY_DATA
+        INVALID
     }
 
     public enum StorageType
@@ -271,38 +269,22 @@ namespace Autodesk.Revit.DB
 
     public enum MaterialFunctionAssignment
     {
-        Structure,
-        Finish1
     }
 
     public enum EndCapCondition
     {
-        Exterior,
-        Interior
     }
 
     public enum OpeningWrappingCondition
     {
-        None,
-        Exterior,
-        Interior
     }
 
     public enum StructDeckEmbeddingType
     {
-        Invalid,
-        Standalone
     }
 
     public class CompoundStructureLayer
     {
-        public CompoundStructureLayer(double width, MaterialFunctionAssignment function, ElementId materialId)
-        {
-            Width = width;
-            Function = function;
-            MaterialId = materialId;
-        }
-
         public double Width { get; set; }
         public MaterialFunctionAssignment Function { get; set; }
         public ElementId MaterialId { get; set; }
@@ -315,12 +297,7 @@ namespace Autodesk.Revit.DB
     /// </summary>
     public class CompoundStructure
     {
-        private readonly List<CompoundStructureLayer> m_layers;
-
-        public CompoundStructure(IList<CompoundStructureLayer> layers)
-        {
-            m_layers = layers.ToList();
-        }
+        private readonly List<CompoundStructureLayer> m_layers = new List<CompoundStructureLayer>();
 
         public EndCapCondition EndCap { get; set; }
         public OpeningWrappingCondition OpeningWrapping { get; set; }
@@ -345,7 +322,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Connector> m_items = new List<Connector>();
 
-        public void Insert(Connector connector) => m_items.Add(connector);
         public IEnumerator GetEnumerator() => m_items.GetEnumerator();
     }
 

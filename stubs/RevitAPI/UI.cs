@@ -214,27 +214,19 @@ namespace Autodesk.Revit.UI
     {
         None = 0,
         Ok = 1,
-        Yes = 2,
-        No = 4,
-        Cancel = 8,
-        Retry = 16,
-        Close = 32
+        Retry = 16
     }
 
     public enum TaskDialogResult
     {
         None = 0,
         Ok = 1,
-        Cancel = 2,
-        Retry = 4,
-        Yes = 6,
-        No = 7,
-        Close = 8
+        Retry = 4
     }
 
     /// <summary>
     /// Show writes the title and the text to standard output and answers with the first common
-    /// button (in the order Ok, Yes, No, Cancel, Retry, Close), or Close when there is none.
+    /// button (Ok, then Retry), or None when there is none.
     /// </summary>
     public class TaskDialog
     {
@@ -259,14 +251,11 @@ namespace Autodesk.Revit.UI
             {
                 Console.WriteLine(text);
             }
-            foreach (TaskDialogCommonButtons button in Enum.GetValues(typeof(TaskDialogCommonButtons)))
-            {
-                if (button != TaskDialogCommonButtons.None && CommonButtons.HasFlag(button))
-                {
-                    return (TaskDialogResult)Enum.Parse(typeof(TaskDialogResult), button.ToString());
-                }
-            }
-            return TaskDialogResult.Close;
+            if (CommonButtons.HasFlag(TaskDialogCommonButtons.Ok))
+                return TaskDialogResult.Ok;
+            if (CommonButtons.HasFlag(TaskDialogCommonButtons.Retry))
+                return TaskDialogResult.Retry;
+            return TaskDialogResult.None;
         }
     }
 }

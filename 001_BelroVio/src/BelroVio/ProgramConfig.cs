@@ -25,9 +25,6 @@ namespace BelroVio
         /// </summary>
         public static string RvtFileName;
 
-        /// <summary>
-        /// 每次 DataCenter.Begin 调用。上面的值都由主窗口、确认窗口和导出流程在 Begin 之前设置，这里不清除它们，也没有要加载的内容
-        /// </summary>
         public static void InitConfig()
         {
         }

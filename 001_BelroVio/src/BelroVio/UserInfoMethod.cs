@@ -28,7 +28,7 @@ namespace BelroVio
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BelroVio", "UserSettings.json");
 
         /// <summary>
-        /// 保存一项用户设置（空串同样保存）。第三个参数没有调用方赋予含义，不使用
+        /// 保存一项用户设置（空串同样保存）
         /// </summary>
         public static void UpdateSettingString(string key, string value, bool unused)
         {

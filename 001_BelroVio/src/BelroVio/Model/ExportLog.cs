@@ -1,7 +1,7 @@
 namespace BelroVio.Model
 {
     /// <summary>
-    /// 导出记录的一行。ToDataTable 按公共属性生成列，所以 key 和颜色只作字段保存。
+    /// 导出记录的一行。
     /// </summary>
     public class ExportLog
     {

@@ -3,7 +3,7 @@ using System.ComponentModel;
 namespace BelroVio.Model
 {
     /// <summary>
-    /// 导出参数的一行。Confirm 的表格自动生成列，所以只有 IsExport、Name、Value 是属性。
+    /// 导出参数的一行。
     /// </summary>
     public class ExportSetting : INotifyPropertyChanged
     {
