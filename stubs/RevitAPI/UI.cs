@@ -206,7 +206,6 @@ namespace Autodesk.Revit.UI
 
     public enum TaskDialogIcon
     {
-        TaskDialogIconNone
     }
 
     [Flags]
