@@ -262,7 +262,7 @@ namespace ZalveTo
             try
             {
                 bool bCopy = false;
-                ZipArchive ziparc = ZipFile.OpenRead(strTempFile);
+                using (ZipArchive ziparc = ZipFile.OpenRead(strTempFile))
                 foreach (ZipArchiveEntry entry in ziparc.Entries)
                 {
                     string strDir = System.IO.Path.GetDirectoryName(entry.FullName);
@@ -271,20 +271,18 @@ namespace ZalveTo
                     if (string.IsNullOrEmpty(entry.Name) || entry.Name == "BelroVio.json" || entry.Name == "ZalveTo.dll" || System.IO.Path.GetExtension(entry.Name) == ".txt" || System.IO.Path.GetExtension(entry.Name) == ".addin")
                         continue;
 
-                    Stream stream = entry.Open();
-                    Stream localFile = new System.IO.FileStream(System.IO.Path.Combine(strDllPath, entry.Name), FileMode.Create);
-
-                    int iByte = -1;
-                    while ((iByte = stream.ReadByte()) != -1)
+                    using (Stream stream = entry.Open())
+                    using (Stream localFile = new System.IO.FileStream(System.IO.Path.Combine(strDllPath, entry.Name), FileMode.Create))
                     {
-                        localFile.WriteByte((byte)iByte);
+                        int iByte = -1;
+                        while ((iByte = stream.ReadByte()) != -1)
+                        {
+                            localFile.WriteByte((byte)iByte);
+                        }
                     }
-                    localFile.Close();
-                    stream.Close();
 
                     bCopy = true;
                 }
-                ziparc.Dispose();
                 File.Delete(strTempFile);
 
                 if (!bCopy)
@@ -414,12 +412,11 @@ namespace ZalveTo
             {
                 try
                 {
-                    StreamReader sr = new StreamReader(strIniPathName);
-                    Newtonsoft.Json.JsonTextReader reader = new Newtonsoft.Json.JsonTextReader(sr);
-                    Newtonsoft.Json.Linq.JObject obj = (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.Linq.JToken.ReadFrom(reader);
+                    Newtonsoft.Json.Linq.JObject obj;
+                    using (StreamReader sr = new StreamReader(strIniPathName))
+                    using (Newtonsoft.Json.JsonTextReader reader = new Newtonsoft.Json.JsonTextReader(sr))
+                        obj = (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.Linq.JToken.ReadFrom(reader);
                     var objItem = obj[key];
-                    sr.Close();
-                    reader.Close();
 
                     if (objItem != null)
                     {
@@ -450,12 +447,11 @@ namespace ZalveTo
             {
                 try
                 {
-                    StreamReader sr = new StreamReader(strIniPathName);
-                    Newtonsoft.Json.JsonTextReader reader = new Newtonsoft.Json.JsonTextReader(sr);
-                    Newtonsoft.Json.Linq.JObject obj = (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.Linq.JToken.ReadFrom(reader);
+                    Newtonsoft.Json.Linq.JObject obj;
+                    using (StreamReader sr = new StreamReader(strIniPathName))
+                    using (Newtonsoft.Json.JsonTextReader reader = new Newtonsoft.Json.JsonTextReader(sr))
+                        obj = (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.Linq.JToken.ReadFrom(reader);
                     var objItem = obj[key];
-                    sr.Close();
-                    reader.Close();
 
                     if (objItem != null)
                         obj[key] = value;
