@@ -64,5 +64,32 @@ namespace Tests
             Assert.Empty(BralaVo.NorsavanMaterial.s_MaterialIDSet);
             Assert.Empty(BralaVo.NorsavanComponent.m_listSymbol);
         }
+
+        [Fact]
+        public void AGroupWithNoElements_ReleasesTheWaitForIt()
+        {
+            new QuadeZo.NorsavanManagerElementGroup(new Autodesk.Revit.DB.Document());
+            new QuadeZo.QuadeZoGroup().ForeachElement();
+            Assert.True(QuadeZo.NorsavanManagerElementGroup.s_waitGroup.WaitOne(0));
+        }
+
+        [Fact]
+        public void AWriter_OpensANewFileForDataAfterFinishing()
+        {
+            string dir = NewDir();
+            INIHelper.CreateFile(dir);
+            Directory.CreateDirectory(Path.Combine(dir, "nodes"));
+            BralaVo.CollectWriter writer = new BralaVo.CollectWriter("nodes");
+            writer.SetFloderPath(dir);
+
+            writer.FlushOneData("1", new Newtonsoft.Json.Linq.JObject { { "a", 1 } });
+            writer.FinishFile();
+            writer.FlushOneData("2", new Newtonsoft.Json.Linq.JObject { { "a", 2 } });
+            writer.FinishFile();
+            writer.FinishFile();
+
+            Assert.Equal("{\"1\":{\"a\":1}}", File.ReadAllText(Path.Combine(dir, "nodes", "nodes-0-0.json")));
+            Assert.Equal("{\"2\":{\"a\":2}}", File.ReadAllText(Path.Combine(dir, "nodes", "nodes-0-1.json")));
+        }
     }
 }

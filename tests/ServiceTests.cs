@@ -67,9 +67,11 @@ namespace Tests
                 Assert.Equal("上传成功", message);
                 keys.Add(uploaded.data.key);
             }
+            Assert.Null(NetMethods.UploadData(Path.Combine(dir, "missing.json"), "missing.json", ref message));
+            Assert.Contains("FileNotFoundException", message);
 
             List<string> finished;
-            NetMethods.GetModelStatus(out finished, ref message, NetMethods.modelKey);
+            Assert.Equal("SUCCESS", NetMethods.GetModelStatus(out finished, ref message, NetMethods.modelKey).code);
             Assert.Empty(finished);
             Assert.Equal("SUCCESS", NetMethods.StartAnalyzing("model", new[] { keys[0] }, ref message, "单文件").code);
             Assert.Equal("SUCCESS", NetMethods.StartAnalyzing("drawing", new[] { keys[0] }, ref message, "PlanViews_1").code);

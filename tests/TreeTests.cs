@@ -39,6 +39,8 @@ namespace Tests
             RevitProcedureCollect.Instance.AddElement(BuiltInCategory.OST_Walls, "11");
             RevitProcedureCollect.Instance.AddElement(BuiltInCategory.OST_Walls, "12");
             RevitProcedureCollect.Instance.AddElement(BuiltInCategory.OST_Floors, "13");
+            RevitProcedureCollect.Instance.AddElement(BuiltInCategory.OST_FlexPipeCurves, "14");
+            RevitProcedureCollect.Instance.AddElement(BuiltInCategory.OST_FlexDuctCurves, "15");
 
             Assert.True(RevitProcedureCollect.Instance.FlushData());
 
@@ -46,6 +48,8 @@ namespace Tests
             Assert.Equal(new[] { "11", "12" }, tree["建筑"]["墙"].ToObject<string[]>());
             Assert.Equal(new[] { "13" }, tree["建筑"]["楼板"].ToObject<string[]>());
             Assert.Null(tree["建筑"]["门"]);
+            Assert.Equal(new[] { "14" }, tree["管道"]["软管"].ToObject<string[]>());
+            Assert.Equal(new[] { "15" }, tree["机械"]["软风管"].ToObject<string[]>());
             Assert.Equal("false", INIHelper.GetIniKeyValue("单文件", "ProcedureInfo.json"));
         }
 

@@ -267,14 +267,11 @@ namespace ModelService
                     }
                 case "GET status":
                     {
-                        // A flat object, group name -> status; NetMethods strips quotes/braces and splits on ',' and ':'.
-                        JObject data = null;
-                        if (model.Groups.Count > 0)
-                        {
-                            data = new JObject();
-                            foreach (var g in model.Groups)
-                                data[g.Key] = g.Value;
-                        }
+                        // A flat object, group name -> status, empty before any parse; NetMethods strips quotes/braces
+                        // and splits on ',' and ':'.
+                        JObject data = new JObject();
+                        foreach (var g in model.Groups)
+                            data[g.Key] = g.Value;
                         Reply(ctx, "SUCCESS", "查询成功", data);
                         return;
                     }

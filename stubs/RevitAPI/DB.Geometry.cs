@@ -237,6 +237,11 @@ namespace Autodesk.Revit.DB
     {
         public ElementType Symbol { get; private set; }
         public GeometryElement SymbolGeometry { get; private set; }
+
+        /// <summary>
+        /// The stand-in holds no instance transform, so this is the symbol geometry as it is.
+        /// </summary>
+        public GeometryElement GetInstanceGeometry() => SymbolGeometry;
     }
 
     /// <summary>

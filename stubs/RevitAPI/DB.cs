@@ -50,7 +50,9 @@ namespace Autodesk.Revit.DB
         OST_PipeCurves = -1010,
         OST_DuctSystem = -1011,
         OST_PipingSystem = -1012,
-        OST_ElectricalCircuit = -1013
+        OST_ElectricalCircuit = -1013,
+        OST_FlexDuctCurves = -1014,
+        OST_FlexPipeCurves = -1015
     }
 
     public enum BuiltInParameter

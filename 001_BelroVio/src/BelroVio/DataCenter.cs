@@ -85,6 +85,10 @@ namespace BelroVio
             // 创建导出性能监控线程
             if (isMonitorOpen)
             {
+                // Each export starts its monitor and statistics afresh.
+                exportEnd = false;
+                cpuCount = memoryCount = 0;
+                AvgCPU = PeakCPU = AvgMemory = PeakMemory = 0;
                 Thread t = new Thread(Monitor);
                 t.Start();
             }
@@ -95,7 +99,7 @@ namespace BelroVio
             Process p = Process.GetCurrentProcess();
             PerformanceCounter memoryCounter = new PerformanceCounter("Process", "Working Set - Private", p.ProcessName);
             PerformanceCounter cpuCounter = new PerformanceCounter("Process", "% Processor Time", p.ProcessName);
-            // The loop stops only after ExprotFinish sets exportEnd.
+            // The loop stops once ExprotFinish or ClearTempFile sets exportEnd.
             while (!exportEnd)
             {
                 // "% Processor Time" adds up all cores. Dividing by the core count gives a
@@ -117,6 +121,8 @@ namespace BelroVio
                 // Joining the current thread acts as a 1.5 second sleep between samples.
                 System.Threading.Thread.CurrentThread.Join(1500);
             }
+            memoryCounter.Dispose();
+            cpuCounter.Dispose();
         }
 
         /// <summary>
@@ -220,7 +226,7 @@ namespace BelroVio
 
             LogManager.Info("导出结束：", ProgramConfig.JsonFileName);
             LogManager.Info("耗时(s)：", (DateTime.Now.Subtract(timeStart)).TotalSeconds.ToString());
-            // This stops the monitor thread. It is never set back to false here.
+            // This stops the monitor thread; Begin sets it back to false.
             exportEnd = true;
             ExportMonitor.PrintStatistics(m_bIsLocalExprot);
         }
@@ -230,6 +236,8 @@ namespace BelroVio
         /// </summary>
         public static void ClearTempFile(bool bDelete = true)
         {
+            // Also stops the monitor thread of an export that ended before ExprotFinish did.
+            exportEnd = true;
             // The stream must be closed before its file can be deleted.
             if (zipFileStream != null)
             {

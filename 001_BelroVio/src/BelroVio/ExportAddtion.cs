@@ -212,7 +212,7 @@ namespace BelroVio
             // The element is fetched from ExportContext's static deacon; that deacon is the same
             // object passed in here, so it sees the same Doc, including a link document during a
             // link pass.
-            string strKey = ExportContext.m_exportDeacon.Doc.GetElement(m_QuadeZo.m_elementId).get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM).AsValueString();
+            string strKey = ExportContext.m_exportDeacon.Doc.GetElement(m_QuadeZo.m_elementId).get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM)?.AsValueString();
 
             if (ExportMonitor.IsInLinkedFile == true)
             {
@@ -221,8 +221,8 @@ namespace BelroVio
                 strKey = ExportMonitor.RvtLinkId + "_" + strKey;
             }
 
-            // A missing workset value falls back to the key "null", so all such elements share one
-            // group.
+            // A missing workset value or parameter falls back to the key "null", so all such
+            // elements share one group.
             if (strKey == null || strKey == "") { strKey = "null"; }
             int tempID;
             QuadeZoGroup tempQuadeZoGroup;
@@ -337,7 +337,7 @@ namespace BelroVio
 
         /// <summary>
         /// Flattens nested geometry into a list of solids, descending through GeometryInstance
-        /// symbol geometry.
+        /// instance geometry.
         /// </summary>
         private void ParseGeoObject(GeometryElement geometryElement, ref List<GeometryObject> geometryObjects)
         {
@@ -354,9 +354,9 @@ namespace BelroVio
                 }
                 else if (it.Current is GeometryInstance)
                 {
-                    // SymbolGeometry is in the symbol's own coordinates; the instance transform is
-                    // not applied to these solids.
-                    ParseGeoObject((it.Current as GeometryInstance).SymbolGeometry, ref geometryObjects);
+                    // The instance geometry has the nested instance's transform applied, so these
+                    // solids sit where the instance places them.
+                    ParseGeoObject((it.Current as GeometryInstance).GetInstanceGeometry(), ref geometryObjects);
                 }
                 else if (it.Current is Solid)
                 {

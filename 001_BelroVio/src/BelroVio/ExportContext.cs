@@ -23,6 +23,9 @@ namespace BelroVio
 
         // 旧的Doc，一般工程文件，会使用几次。由于ExportDeacon会被多线程del，故临时存储之。
         Document m_docExporterOld;
+        // The document and link state around each open link, innermost on top, so a link nested
+        // in a link returns to its outer link, and the outermost to the host.
+        Stack<Tuple<Document, string, Transform>> m_linkParents = new Stack<Tuple<Document, string, Transform>>();
         List<string> stepsNeedExport;
 
         //记录materialId为key,groupName为value，若对应的key和value已经存在则不再重复记录。
@@ -73,6 +76,9 @@ namespace BelroVio
  
 
                     Document documentLink = (element as RevitLinkInstance).GetLinkDocument();
+                    // An unloaded link has no document and adds nothing.
+                    if (documentLink == null)
+                        continue;
 
                     var collector = new FilteredElementCollector(documentLink);
 
@@ -175,7 +181,7 @@ namespace BelroVio
         {
             DataCenter.CheckUploadThread();
             //同步进度
-            if (exportedEleSum * 100 / eleSum > (exportedEleSum - 1) * 100 / eleSum)
+            if (eleSum > 0 && exportedEleSum * 100 / eleSum > (exportedEleSum - 1) * 100 / eleSum)
             {
                 DataCenter.ShowDlg((double)exportedEleSum / eleSum * 100, false);
             }
@@ -241,7 +247,7 @@ namespace BelroVio
             }
 
 
-            strKey = ele.get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM).AsValueString();
+            strKey = ele.get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM)?.AsValueString();
             if (ExportMonitor.IsInLinkedFile == true)
             {
                 strKey = ExportMonitor.RvtLinkId + "_" + strKey;
@@ -506,9 +512,11 @@ namespace BelroVio
         {
             LogManager.Info("处理链接文件开始");
 
-            // Saves the host document so OnLinkEnd can restore it, and so category overrides can
-            // still use the host view.
-            m_docExporterOld = m_exportDeacon.Doc;
+            // Saves the current document and link state so OnLinkEnd can restore them, and keeps
+            // the host document so category overrides can still use the host view.
+            m_linkParents.Push(Tuple.Create(m_exportDeacon.Doc, ExportMonitor.RvtLinkId, ExportMonitor.RevitLinkTransform));
+            if (!ExportMonitor.IsInLinkedFile)
+                m_docExporterOld = m_exportDeacon.Doc;
             m_exportDeacon.Doc = node.GetDocument();
 
             ExportMonitor.UpdateFindedByAPIElementNum(m_exportDeacon.Doc);
@@ -537,13 +545,14 @@ namespace BelroVio
             }
             #endregion
 
-            // The link-state statics must be reset here, otherwise later host elements would be
+            // The link-state statics must be restored here, otherwise later host elements would be
             // keyed and grouped as link content.
-            m_exportDeacon.Doc = m_docExporterOld;
+            Tuple<Document, string, Transform> parent = m_linkParents.Pop();
+            m_exportDeacon.Doc = parent.Item1;
 
-            ExportMonitor.RvtLinkId = string.Empty;
-            ExportMonitor.IsInLinkedFile = false;
-            ExportMonitor.RevitLinkTransform = Transform.Identity;
+            ExportMonitor.RvtLinkId = parent.Item2;
+            ExportMonitor.IsInLinkedFile = m_linkParents.Count > 0;
+            ExportMonitor.RevitLinkTransform = parent.Item3;
             LogManager.Info("处理链接文件结束");
         }
 

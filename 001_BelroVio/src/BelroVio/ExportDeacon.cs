@@ -24,6 +24,12 @@ namespace BelroVio
         /// </summary>
         protected Stack<BralaVo.NorsavanGeometry> m_MeshItemsStack;
 
+        /// <summary>
+        /// The component recorded with each symbol id in ExportMonitor._FamilyInstanceRecord, whose
+        /// nodes later instances of that symbol reuse.
+        /// </summary>
+        protected Dictionary<int, BralaVo.NorsavanComponent> m_recordedEntires = new Dictionary<int, BralaVo.NorsavanComponent>();
+
         public ExportDeacon(Document doc)
         {
             Doc = doc;
@@ -104,9 +110,9 @@ namespace BelroVio
                 int iId = (element as FamilyInstance).Symbol.Id.IntegerValue;
                 // A symbol id recorded with a value other than -1 means this type was already
                 // handled; the element reuses recorded nodes and skips its own geometry.
-                if (ExportMonitor._FamilyInstanceRecord.ContainsKey(iId) && ExportMonitor._FamilyInstanceRecord[iId] != -1)
+                BralaVo.NorsavanComponent recordedEntire;
+                if (ExportMonitor._FamilyInstanceRecord.ContainsKey(iId) && ExportMonitor._FamilyInstanceRecord[iId] != -1 && m_recordedEntires.TryGetValue(iId, out recordedEntire))
                 {
-                    BralaVo.NorsavanComponent recordedEntire = null;
                     List<int> inodes = recordedEntire.GetNodes();
                     for (int i = 0; i < inodes.Count; i++)
                     {
@@ -164,6 +170,7 @@ namespace BelroVio
                 if(!ExportMonitor._FamilyInstanceRecord.ContainsKey(iId))
                 {
                     ExportMonitor._FamilyInstanceRecord.Add(iId, 1);
+                    m_recordedEntires[iId] = revitEntire;
                 }
             }
             // Pops the id pushed in OnElementBegin even when the component turns out to have no

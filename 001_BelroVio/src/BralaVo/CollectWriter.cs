@@ -116,13 +116,16 @@ namespace BralaVo
             }
             catch (System.Exception ex)
             {
+                // An unfinished file is neither kept as data nor deleted as empty: the export fails.
                 BelroVio.LogManager.Info($"CollectWriter->FinishFile:" + ex.Message);
+                throw;
             }
             finally
             {
                 // Close runs even if writing the closing bracket fails, so the file handle is
-                // released.
+                // released, and the writer is dropped, so the next data opens a new file.
                 WriterStream.Close();
+                WriterStream = null;
             }
             //小于5个字母 说明为空文件 删除文件
             if (lLength < 5)

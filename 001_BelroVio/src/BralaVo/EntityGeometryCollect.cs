@@ -184,12 +184,16 @@ namespace BralaVo
 
         protected void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                ClearGourp();
+            }
             GC.SuppressFinalize(this);
         }
 
         ~EntityGeometryCollect()
         {
-            Dispose(true);
+            Dispose(false);
         }
     }
 }

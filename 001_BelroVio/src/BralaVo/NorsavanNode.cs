@@ -287,7 +287,7 @@ namespace BralaVo
         }
         ~NorsavanNode()
         {
-            Dispose(true);
+            Dispose(false);
         }
         #endregion
     }

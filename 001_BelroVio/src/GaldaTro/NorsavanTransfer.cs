@@ -134,6 +134,9 @@ namespace GaldaTro
         /// </summary>
         public static Transform MatrxFromVec2Vet(XYZ from, XYZ to)
         {
+            // Only the directions count, so vectors of different lengths compare as directions.
+            from = from.Normalize();
+            to = to.Normalize();
             if (from.IsAlmostEqualTo(to))
             {
                 return Transform.Identity;
@@ -342,6 +345,9 @@ namespace GaldaTro
         /// </summary>
         public static void CalculateUVThreeJS(Mesh mesh, ref List<UV> outUVs)
         {
+            // The bounds are widened by SetUV for this mesh alone.
+            lowU = lowV = double.MaxValue;
+            higU = higV = double.MinValue;
             int iTri = 0;
             UV[] uvs = new UV[mesh.Vertices.Count];
 
@@ -372,21 +378,21 @@ namespace GaldaTro
                     // plane.
                     normal = new XYZ(Math.Abs(normal.Normalize().X), Math.Abs(normal.Normalize().Y), Math.Abs(normal.Normalize().Z));
                 }
-                // Strict comparisons: on an exact tie between the largest components (e.g. a 45°
-                // normal) no branch runs, and the triangle's vertices get no UV here.
-                if ((normal.X > normal.Y && normal.X > normal.Z))
+                // On an exact tie between the largest components (e.g. a 45° normal) the earlier
+                // axis wins.
+                if ((normal.X >= normal.Y && normal.X >= normal.Z))
                 {
                     SetUV(uvs, mesh, p1, new UV(mesh.Vertices[p1].Z, mesh.Vertices[p1].Y));
                     SetUV(uvs, mesh, p2, new UV(mesh.Vertices[p2].Z, mesh.Vertices[p2].Y));
                     SetUV(uvs, mesh, p3, new UV(mesh.Vertices[p3].Z, mesh.Vertices[p3].Y));
                 }
-                else if (normal.Y > normal.X && normal.Y > normal.Z)
+                else if (normal.Y >= normal.Z)
                 {
                     SetUV(uvs, mesh, p1, new UV(mesh.Vertices[p1].X, mesh.Vertices[p1].Z));
                     SetUV(uvs, mesh, p2, new UV(mesh.Vertices[p2].X, mesh.Vertices[p2].Z));
                     SetUV(uvs, mesh, p3, new UV(mesh.Vertices[p3].X, mesh.Vertices[p3].Z));
                 }
-                else if (normal.Z > normal.X && normal.Z > normal.Y)
+                else
                 {
                     SetUV(uvs, mesh, p1, new UV(mesh.Vertices[p1].X, mesh.Vertices[p1].Y));
                     SetUV(uvs, mesh, p2, new UV(mesh.Vertices[p2].X, mesh.Vertices[p2].Y));
@@ -394,8 +400,7 @@ namespace GaldaTro
                 }
             }
 
-            // lowU..higV are static fields that SetUV only ever widens. Nothing in this class
-            // resets them, so they span every mesh processed so far.
+            // lowU..higV are static fields that SetUV widens; they span this mesh's UVs.
             var ratioU = (lowU - higU) * -1;
             var ratioV = (lowV - higV) * -1;
 
@@ -406,9 +411,10 @@ namespace GaldaTro
             var moveU = 0 - lowU;
             var moveV = 0 - lowV;
 
+            // A vertex no triangle gave a UV, e.g. one no triangle uses, gets (0,0).
             foreach (var uv in uvs)
             {
-                outUVs.Add(new UV((uv.U + moveU) / ratioU, (uv.V + moveV) / ratioV));
+                outUVs.Add(uv == null ? new UV(0, 0) : new UV((uv.U + moveU) / ratioU, (uv.V + moveV) / ratioV));
             }
 
         }
@@ -465,13 +471,16 @@ namespace GaldaTro
             {
                 translation = XYZ.BasisX;
             }
-            double d = faceNormal.AngleTo(translation);
+            double d = faceNormal.AngleTo(XYZ.BasisZ);
             return Transform.CreateRotationAtPoint(translation, d, XYZ.Zero);
         }
 
         protected Transform GetTransformToRight(XYZ pointInFace)
         {
             double d = pointInFace.Normalize().AngleTo(XYZ.BasisX);
+            // AngleTo has no sign; a point above the X axis is turned back the other way.
+            if (pointInFace.Y > 0)
+                d = -d;
             return Transform.CreateRotationAtPoint(XYZ.BasisZ, d, XYZ.Zero);
         }
 

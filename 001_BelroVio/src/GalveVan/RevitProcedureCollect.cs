@@ -346,7 +346,7 @@ namespace GalveVan
 
             RevitProcedureInfo.ProcedureNode root_machinery = procedureInfo.Root.AddChild();
             root_machinery.SetValue("机械");
-            node = root_machinery.AddChild(); node.SetValue("MEP预制管网"); node.NodeType = "OST_FabricationContainment";
+            node = root_machinery.AddChild(); node.SetValue("MEP预制管网"); node.NodeType = "OST_FabricationDuctwork";
             node = root_machinery.AddChild(); node.SetValue("MEP预制支架"); node.NodeType = "OST_FabricationHangers";
             node = root_machinery.AddChild(); node.SetValue("风管"); node.NodeType = "OST_DuctCurves";
             node = root_machinery.AddChild(); node.SetValue("风管附件"); node.NodeType = "OST_DuctAccessory";
@@ -361,7 +361,7 @@ namespace GalveVan
 
             RevitProcedureInfo.ProcedureNode root_electric= procedureInfo.Root.AddChild();
             root_electric.SetValue("电气");
-            node = root_electric.AddChild(); node.SetValue("MEP预制保护层"); node.NodeType = "OST_FabricationDuctwork";
+            node = root_electric.AddChild(); node.SetValue("MEP预制保护层"); node.NodeType = "OST_FabricationContainment";
             node = root_electric.AddChild(); node.SetValue("安全设备"); node.NodeType = "OST_SecurityDevices";
             node = root_electric.AddChild(); node.SetValue("导线"); node.NodeType = "OST_Wire";
             node = root_electric.AddChild(); node.SetValue("灯具"); node.NodeType = "OST_LightingFixtures";
@@ -388,9 +388,7 @@ namespace GalveVan
             node = root_pipeline.AddChild(); node.SetValue("管道占位符"); node.NodeType = "OST_PlaceHolderPipes";
             node = root_pipeline.AddChild(); node.SetValue("管件"); node.NodeType = "OST_PipeFitting";
             node = root_pipeline.AddChild(); node.SetValue("喷头"); node.NodeType = "OST_Sprinklers";
-            // OST_FlexDuctCurves is also listed under 机械, so its IDs are written under both
-            // groups.
-            node = root_pipeline.AddChild(); node.SetValue("软管"); node.NodeType = "OST_FlexDuctCurves";
+            node = root_pipeline.AddChild(); node.SetValue("软管"); node.NodeType = "OST_FlexPipeCurves";
             node = root_pipeline.AddChild(); node.SetValue("卫浴装置"); node.NodeType = "OST_PlumbingFixtures";
 
 

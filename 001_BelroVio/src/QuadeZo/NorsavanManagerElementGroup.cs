@@ -126,8 +126,7 @@ namespace QuadeZo
                     }
                     // The static count must be set before ForeachElement queues work. Workers
                     // decrement it, and the one that takes it to zero releases s_waitGroup. A
-                    // group with no elements never brings it to zero, so WaitOne relies on the
-                    // event still being set from the last signal.
+                    // group with no elements queues no worker, so ForeachElement releases it.
                     QuadeZoGroup.s_nExportCount = elementGroup.m_listElements.Count;
                     nCount = nCount + QuadeZoGroup.s_nExportCount;
                     GroupBegin();
@@ -331,6 +330,8 @@ namespace QuadeZo
                 RevitAPIRead(element);
                 ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(ExprotElement), element);
             }
+            if (m_listElements.Count == 0)
+                NorsavanManagerElementGroup.s_waitGroup.Set();
         }
 
         /// <summary>
@@ -407,6 +408,17 @@ namespace QuadeZo
                         NorsavanGeometry geometry = new NorsavanGeometry();
                         geometry.RevitAPIRead(prm);
                         prm.m_norsavanGeometry = geometry;
+
+                        break;
+                    case (int)NorsavanListType.PatternNode:
+
+                        NorsavanMaterialNode patterns = (NorsavanMaterialNode)quadeZo.m_objListType[nIndex];
+                        NorsavanMaterial patternMaterial = new NorsavanMaterial();
+                        patternMaterial.m_strMaterialID = patterns.MaterialId.ToString();
+                        if (patterns.color.IsValid)
+                            patternMaterial.m_color = patterns.color;
+                        patternMaterial.RevitAPIRead(patterns);
+                        patterns.m_norsavanMaterial = patternMaterial;
 
                         break;
                 }
@@ -512,34 +524,20 @@ namespace QuadeZo
 
                         NorsavanMaterialNode patterns = (NorsavanMaterialNode)element.m_objListType[nIndex];
 
+                        // The material was read in RevitAPIRead, on the calling thread.
                         switch (patterns.materialType)
                         {
                             case NorsavanMaterialNode.MaterialType.FillPattern:
 
-                                fillPatternMaterial = new NorsavanMaterial();
-                                fillPatternMaterial.m_strMaterialID = patterns.MaterialId.ToString();
-                                if(patterns.color.IsValid)
-                                    fillPatternMaterial.m_color = patterns.color;
-                                fillPatternMaterial.RevitAPIRead(patterns);
-                                patterns.m_norsavanMaterial = fillPatternMaterial;
+                                fillPatternMaterial = patterns.m_norsavanMaterial;
                                 break;
                             case NorsavanMaterialNode.MaterialType.BackbroundFillPattern:
 
-                                backbroundFillPatternMaterial = new NorsavanMaterial();
-                                backbroundFillPatternMaterial.m_strMaterialID = patterns.MaterialId.ToString();
-                                if (patterns.color.IsValid)
-                                    backbroundFillPatternMaterial.m_color = patterns.color;
-                                backbroundFillPatternMaterial.RevitAPIRead(patterns);
-                                patterns.m_norsavanMaterial = backbroundFillPatternMaterial;
+                                backbroundFillPatternMaterial = patterns.m_norsavanMaterial;
                                 break;
                             case NorsavanMaterialNode.MaterialType.Line:
 
-                                lineMaterial = new NorsavanMaterial();
-                                lineMaterial.m_strMaterialID = patterns.MaterialId.ToString();
-                                if (patterns.color.IsValid)
-                                    lineMaterial.m_color = patterns.color;
-                                lineMaterial.RevitAPIRead(patterns);
-                                patterns.m_norsavanMaterial = lineMaterial;
+                                lineMaterial = patterns.m_norsavanMaterial;
                                 break;
 
                         }

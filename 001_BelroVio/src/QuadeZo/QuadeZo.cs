@@ -90,9 +90,16 @@ namespace QuadeZo
 
         }
 
+        /// <summary>
+        /// Only drops the references: the nodes and Revit faces may already be finalized, so they
+        /// are disposed by QuadeZoClear alone, never from the finalizer thread.
+        /// </summary>
         ~QuadeZo()
         {
-            QuadeZoClear();
+            m_listSybolElement = null;
+            m_objListType = null;
+            m_norsavanProperty = null;
+            m_norsavanComponent = null;
         }
     }
 

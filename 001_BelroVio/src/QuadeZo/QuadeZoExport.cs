@@ -108,14 +108,25 @@ namespace QuadeZo
 
 
 
+                // A resumed or restarted run has no main window; its settings, as the INI holds them
+                // now, are written again into each fresh view's INI.
+                string[] resumedSettings = INIMethod.INIHelper.GetINISection("文件属性");
                 // Views are exported one after another. Each pass reinitialises DataCenter,
-                // switches the active view and runs every stage for that view.
+                // switches the active view and runs every stage for that view. Only the first
+                // view of a resumed run continues; later views start fresh.
                 foreach (var v in DataCenter.exportViewIds3D)
                 {
                     View view3d = m_doc.GetElement(new ElementId(v)) as View;
-                    InitExprot(view3d, m_exprotType == BelroVio.Common.ThreadUpload.ExprotType.ContinueExport);
+                    bool bContinue = needContinue && m_exprotType == BelroVio.Common.ThreadUpload.ExprotType.ContinueExport;
+                    InitExprot(view3d, bContinue);
+                    if (!bContinue && m_mainWindow == null)
+                    {
+                        foreach (string setting in resumedSettings)
+                            INIMethod.INIHelper.WriteIniKey("文件属性", setting.Substring(0, setting.IndexOf('=')), setting.Substring(setting.IndexOf('=') + 1));
+                        INIMethod.INIHelper.WriteIniKey("文件属性", "模型解析完成", "false");
+                    }
                     if (!needContinue)
-                        INIMethod.INIHelper.WriteIniKey("文件属性", "模型名称", m_mainWindow.modelName.Text);
+                        INIMethod.INIHelper.WriteIniKey("文件属性", "模型名称", ProgramConfig.UserFileName);
                     //确定三维场景循环到第几个三维视图了
                     for (int n = 0; n < DataCenter.exportViewIds3D.Count; n++)
                     {
@@ -130,9 +141,8 @@ namespace QuadeZo
                     }
 
                     // On a resume, the step list was already rebuilt from the INI during Login. It
-                    // is kept for the first view so the saved choices are not replaced by the main
-                    // window's.
-                    if (!needContinue)
+                    // is kept for every view, since there is no main window to read choices from.
+                    if (!needContinue && m_mainWindow != null)
                         InitExportSetting();
 
                     m_uiApplication.ActiveUIDocument.ActiveView = view3d;
@@ -148,8 +158,8 @@ namespace QuadeZo
                         //链接新的模型
                         string errCode = "";
                         var createModelRes = NetMethods.CreateModel(ProgramConfig.JsonFileName, ref errCode);
-                        // A null result means the request itself failed. Only a warning is shown
-                        // and the loop goes on to BeginExport without a new modelKey.
+                        // A null result means the request itself failed. A warning is shown and,
+                        // as for the failures below, the command is cancelled.
                         if (createModelRes == null)
                         {
                             LogManager.Info("创建模型失败：" + errCode);  //中文字符串已处理    
@@ -157,6 +167,7 @@ namespace QuadeZo
                             DataCenter.openingWindows.Add(warning);
                             warning.ShowDialog();
                             DataCenter.openingWindows.Remove(warning);
+                            return Result.Cancelled;
                         }
                         else
                         {
@@ -248,18 +259,18 @@ namespace QuadeZo
 
 
         /// <summary>
-        /// Closes every static writer stream that was opened, then finishes the upload thread. The
-        /// material writer's stream is also null-checked because that writer can exist without an
-        /// open stream.
+        /// Closes every static writer stream that is open, then finishes the upload thread. Each
+        /// writer's stream is also null-checked because a writer has no open stream before its
+        /// first entry and after FinishFile.
         /// </summary>
         private void CloseFile()
         {
             LogManager.Close();
-            if (BralaVo.NorsavanComponent.s_ComponentWriter != null)
+            if (BralaVo.NorsavanComponent.s_ComponentWriter != null && BralaVo.NorsavanComponent.s_ComponentWriter.WriterStream != null)
             {
                 BralaVo.NorsavanComponent.s_ComponentWriter.WriterStream.Close();
             }
-            if (BralaVo.NorsavanGeometry.s_GeometryWriter != null)
+            if (BralaVo.NorsavanGeometry.s_GeometryWriter != null && BralaVo.NorsavanGeometry.s_GeometryWriter.WriterStream != null)
             {
                 BralaVo.NorsavanGeometry.s_GeometryWriter.WriterStream.Close();
             }
@@ -267,11 +278,11 @@ namespace QuadeZo
             {
                 BralaVo.NorsavanMaterial.s_MaterialWriter.WriterStream.Close();
             }
-            if (BralaVo.NorsavanProperty.s_PropertyWriter != null)
+            if (BralaVo.NorsavanProperty.s_PropertyWriter != null && BralaVo.NorsavanProperty.s_PropertyWriter.WriterStream != null)
             {
                 BralaVo.NorsavanProperty.s_PropertyWriter.WriterStream.Close();
             }
-            if (BralaVo.NorsavanNode.s_NodeWriter != null)
+            if (BralaVo.NorsavanNode.s_NodeWriter != null && BralaVo.NorsavanNode.s_NodeWriter.WriterStream != null)
             {
                 BralaVo.NorsavanNode.s_NodeWriter.WriterStream.Close();
             }
@@ -376,7 +387,7 @@ namespace QuadeZo
                     try
                     {
                         // FileMode.Create truncates an existing zip of the same name. If opening
-                        // fails, only a dialog is shown, and BeginExport still runs for this view.
+                        // fails, a dialog is shown and the export ends as failed.
                         DataCenter.zipFileStream = new FileStream(ProgramConfig.JsonFileName,
                                                                   FileMode.Create,
                                                                   FileAccess.Write,
@@ -385,10 +396,12 @@ namespace QuadeZo
                     catch (UnauthorizedAccessException e)
                     {
                         TaskDialog.Show("错误", "指定的文件没有所要求的权限：" + e.Message);
+                        return Result.Failed;
                     }
                     catch (IOException e)
                     {
                         TaskDialog.Show("错误", "指定的文件正在使用中：" + e.Message);
+                        return Result.Failed;
                     }
                     BeginExport();
                     // The material ID set is cleared after each view so the next zip writes its
@@ -689,7 +702,7 @@ namespace QuadeZo
                         //6.1重新创建模型key
 
                         string errCode = "";
-                        NetMethods.Returndata<NetMethods.CreateModelData> createModelRes = NetMethods.CreateModel(ProgramConfig.JsonFileName, ref errCode);
+                        NetMethods.Returndata<NetMethods.CreateModelData> createModelRes = NetMethods.CreateModel(ProgramConfig.UserFileName, ref errCode);
                         if (createModelRes == null)
                         {
                             LogManager.Info("创建模型失败：" + errCode);  //中文字符串已处理    
@@ -721,6 +734,7 @@ namespace QuadeZo
                             return false;
                         }
                         NetMethods.modelKey = createModelRes.data.modelKey;
+                        INIMethod.INIHelper.WriteIniKey("文件属性", "模型Key", NetMethods.modelKey);
 
                         m_stepsNeedExport = new List<string>
                         {
@@ -750,8 +764,9 @@ namespace QuadeZo
                         }
                         m_stepsNeedExport.Add("等待文件上传完成");
 
-                        //清空缓存临时文件
-                        DataCenter.ClearTempFile(true);
+                        // Closes the log and the monitor. The folder stays, so ExecuteExprot reads the
+                        // views and settings from its INI; the first view's fresh start clears it.
+                        DataCenter.ClearTempFile(false);
 
                         return true;
                     }

@@ -120,14 +120,14 @@ namespace BelroVio.Common
             client.DefaultRequestHeaders.Add("Authorization", UserInfoMethod.accessToken);
             var values = new MultipartFormDataContent();
             values.Add(new StringContent(modelKey), "modelKey");
-            // The part name "file" carries the original file name, so the server sees the same
-            // name as on disk.
-            values.Add(new ByteArrayContent(File.ReadAllBytes(filePath)), "file", System.IO.Path.GetFileName(filePath));
-            values.Add(new StringContent(fileId), "fileId");
             string responseString = "";
             Returndata<UploadPostData> returndata = null;
             try
             {
+                // The part name "file" carries the original file name, so the server sees the same
+                // name as on disk. A file that can't be read ends in the general catch below.
+                values.Add(new ByteArrayContent(File.ReadAllBytes(filePath)), "file", System.IO.Path.GetFileName(filePath));
+                values.Add(new StringContent(fileId), "fileId");
                 var task = client.PostAsync(url, values);
                 // uploading stays true only while this request is waiting; finally clears it on
                 // every path, including the early returns.
@@ -203,9 +203,9 @@ namespace BelroVio.Common
                 {
                     // The data object is flattened by stripping quotes, braces, whitespace and
                     // line breaks, then split on commas. For example, {"单文件": 2, "PlanViews_1": 1}
-                    // gives "单文件:2" and "PlanViews_1:1", so only 单文件 is collected. A group name
-                    // containing ':' or ',' would be split wrongly.
-                    string[] groupName = returndata.data.ToString().Replace("\"", "").Replace("\r", "").Replace("\n", "").Replace(" ", "").Replace("}", "").Replace("{", "").Split(',');
+                    // gives "单文件:2" and "PlanViews_1:1", so only 单文件 is collected; an empty
+                    // object gives no pair. A group name containing ':' or ',' would be split wrongly.
+                    string[] groupName = returndata.data.ToString().Replace("\"", "").Replace("\r", "").Replace("\n", "").Replace(" ", "").Replace("}", "").Replace("{", "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (string s in groupName)
                     {
                         string key = s.Split(':')[0];
@@ -237,18 +237,23 @@ namespace BelroVio.Common
             string url = APIUrl + "/api/" + UserInfoMethod.modelDb + "/models/list";
             HttpClient client = new HttpClient();
             client.DefaultRequestHeaders.Add("Authorization", UserInfoMethod.accessToken);
-            // The form content is built but never attached, because the request below is a GET.
+            // The form content is built but never attached, because the request below is a GET;
+            // the filters go into the query string instead.
             MultipartFormDataContent values = new MultipartFormDataContent();
             if (name != null)
                 values.Add(new StringContent(name), "name");
             if (status != -1)
                 values.Add(new StringContent(status.ToString()), "status");
+            if (name != null)
+                url += "?name=" + Uri.EscapeDataString(name);
+            if (status != -1)
+                url += (name != null ? "&" : "?") + "status=" + status;
             Returndata<UploadedModel[]> returndata = null;
-            // The request starts outside the try, and the wait alone is guarded, so any fault in
-            // the wait is reported as a connection problem.
-            var task = client.GetAsync(url);
+            // Starting the request and the wait are guarded together, so any fault there, an
+            // unusable address included, is reported as a connection problem.
+            System.Threading.Tasks.Task<HttpResponseMessage> task;
             try
-            { task.Wait(); }
+            { task = client.GetAsync(url); task.Wait(); }
             catch { rstString = "请检查网络连接"; return null; }
             try
             {

@@ -233,14 +233,18 @@ namespace BelroVio.Common
         public void UploadGroup(string strGroupName)
         {
             // The token is renewed after 3 hours by signing in again with the stored credentials.
-            // A failed login returns null, and the dereference then throws on this thread.
+            // A failed login keeps the old token, and the next group tries again.
             if (DateTime.Now.Subtract(DataCenter.timeUpdataToken).TotalHours >= 3)
             {
                 string errorString = "";
-                UserInfoMethod.accessToken = NetMethods.GetAccessTokenAsync(
+                var login = NetMethods.GetAccessTokenAsync(
                     NetMethods.ConfigAddress, NetMethods.AppKey, NetMethods.UserName,
-                    NetMethods.Password, NetMethods.IsAutoLogin, ref errorString).data.access_token;
-                DataCenter.timeUpdataToken = DateTime.Now;
+                    NetMethods.Password, NetMethods.IsAutoLogin, ref errorString);
+                if (login != null && login.data != null)
+                {
+                    UserInfoMethod.accessToken = login.data.access_token;
+                    DataCenter.timeUpdataToken = DateTime.Now;
+                }
             }
             string[] strGroupDatas = INIHelper.GetINISection(strGroupName);
             List<string> uploadID = new List<string>();
@@ -379,13 +383,12 @@ namespace BelroVio.Common
             s_waitUpload.Set();
         }
         /// <summary>
-        /// The event is set before the flag, so the loop may wake and go round once more before it
-        /// sees the flag.
+        /// The flag is set before the event, so the loop sees it as soon as it wakes.
         /// </summary>
         public void Finish()
         {
-            s_waitUpload.Set();
             m_bThreadFinish = true;
+            s_waitUpload.Set();
         }
     }
 }

@@ -20,9 +20,12 @@ namespace BelroVio.View
         {
             InitializeComponent();
 
-            // Handlers are attached on Loaded rather than in XAML, so the first/last TextBlocks
-            // only respond once the control is in the visual tree. Reloading attaches them again.
+            // Handlers are attached on the first Loaded rather than in XAML, so the first/last
+            // TextBlocks only respond once the control is in the visual tree. A reload keeps them.
             this.Loaded += delegate {
+                if (handlersAttached)
+                    return;
+                handlersAttached = true;
                 btnFirst.MouseLeftButtonUp += btnFirst_Click;
                 btnFirst.MouseLeftButtonDown += btnFirst_MouseLeftButtonDown;
                 btnPrev.MouseLeftButtonUp += btnPrev_Click;
@@ -33,6 +36,7 @@ namespace BelroVio.View
             };
         }
         
+        bool handlersAttached = false;
         DataGrid grdList;
         DataTable _dt = new DataTable();
         int pageNum = 10;   // 定义page分页数量  
@@ -158,9 +162,9 @@ namespace BelroVio.View
             int why = pIndex - 2 > 0 ? pIndex - 2 : 1;
             int wherehy = why + 4 > MaxIndex ? MaxIndex : why + 4;
 
-            // Only the children are cleared; ColumnDefinitions keep growing on each call, and each
-            // number goes into the newest column.
+            // Children and columns are both cleared, so each number goes into its own new column.
             grid.Children.Clear();
+            grid.ColumnDefinitions.Clear();
 
             for (int i = why; i <= wherehy; i++)
             {
@@ -281,7 +285,8 @@ namespace BelroVio.View
         {
             if (IsNumber(pageGo.Text))
             {
-                int dest = int.Parse(pageGo.Text);
+                // A number too long for an int is past any last page.
+                int dest = int.TryParse(pageGo.Text, out dest) ? dest : int.MaxValue;
 
                 if (dest > 0 && dest <= MaxIndex)
                 {
