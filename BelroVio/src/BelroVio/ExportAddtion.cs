@@ -70,15 +70,15 @@ namespace BelroVio
                         Instance instance = ele as Instance;
                         m_InstanceNode = new EleInstanceNode(ele.Id, ele.Name, instance.GetTransform());
 
-                        // Type 0 opens an instance bracket; type 1 after the faces closes it,
+                        // AddSymbolPushNode opens an instance bracket; PopNode after the faces closes it,
                         // matching OnInstanceBegin and OnInstanceEnd in ExportContext.
-                        m_QuadeZo.insertType(0, m_InstanceNode);
+                        m_QuadeZo.insertType((int)NorsavanListType.AddSymbolPushNode, m_InstanceNode);
                     }
 
                     OnMaterialAndPolymesh(ele, IsInstance);
                     if (IsInstance)
                     {
-                        m_QuadeZo.insertType(1, null);
+                        m_QuadeZo.insertType((int)NorsavanListType.PopNode, null);
                         m_InstanceNode = null;
                     }
                 }
@@ -260,7 +260,7 @@ namespace BelroVio
                 if (IsInstance)
                 {
                     // The ternary is always true here; GetOriginalGeometry gives the family
-                    // geometry without the instance placement, which the type 0 node carries
+                    // geometry without the instance placement, which the AddSymbolPushNode node carries
                     // instead.
                     geoElement = IsInstance ? (ele as FamilyInstance).GetOriginalGeometry(m_expOpt) : ele.get_Geometry(m_expOpt);
                 }
@@ -311,7 +311,7 @@ namespace BelroVio
                     // Faces without their own material fall back to the element material; this is
                     // looked up again for each face.
                     if (matId == ElementId.InvalidElementId) { matId = ParseElementMaterial(m_exportDeacon.Doc, ele); }
-                    // Every face adds a type 2 material node before its type 3 mesh, so materials
+                    // Every face adds a MaterialNode before its Face mesh, so materials
                     // and meshes alternate in the list.
                     OnMaterial(matId);
 
@@ -420,7 +420,7 @@ namespace BelroVio
             // as a see-through overlay whatever the real material is.
             m_MaterialNode.dTransparency = 0.90;
 
-            m_QuadeZo.insertType(2, m_MaterialNode);
+            m_QuadeZo.insertType((int)NorsavanListType.MaterialNode, m_MaterialNode);
         }
 
         private void OnPolymesh(Autodesk.Revit.DB.Face face, ElementId materialId)
@@ -457,7 +457,7 @@ namespace BelroVio
                     m_FaceAndPolymesh.m_ListUVs.Add(new UV(0, 0));
             }
 
-            m_QuadeZo.insertType(3, m_FaceAndPolymesh);
+            m_QuadeZo.insertType((int)NorsavanListType.Face, m_FaceAndPolymesh);
         }
     }
 }

@@ -230,7 +230,7 @@ namespace BelroVio
                 {
                     if (catSet.ProjectionLinePatternId.IntegerValue != -1)
                     {
-                        // An element with a line pattern override starts with a type 4 line node;
+                        // An element with a line pattern override starts with a PatternNode line node;
                         // the next branch keeps this QuadeZo if the element is new.
                         m_QuadeZo = new QuadeZo.QuadeZo();
                         // 类别的线条(此处是否属于线性，还是类别线信息)
@@ -238,7 +238,7 @@ namespace BelroVio
                         m_MaterialNode.materialType = NorsavanMaterialNode.MaterialType.Line;
                         m_MaterialNode.MaterialId = catSet.ProjectionLinePatternId;
                         m_MaterialNode.color = catSet.ProjectionLineColor;
-                        m_QuadeZo.insertType(4, m_MaterialNode);
+                        m_QuadeZo.insertType((int)NorsavanListType.PatternNode, m_MaterialNode);
                     }
 
                     categoryTransparency = catSet.Transparency;
@@ -321,7 +321,7 @@ namespace BelroVio
 
                     // Copies share data only when the first one actually has materials or meshes;
                     // otherwise the element is skipped with no data.
-                    if (tempBoseElement.m_nListType.Contains(2) || tempBoseElement.m_nListType.Contains(3))
+                    if (tempBoseElement.m_nListType.Contains((int)NorsavanListType.MaterialNode) || tempBoseElement.m_nListType.Contains((int)NorsavanListType.Face))
                     {
                         m_QuadeZo.m_bSymbol = true;
                         if (tempBoseElement.m_listSybolElement == null)
@@ -356,7 +356,7 @@ namespace BelroVio
             ExportMonitor.GetDisplayId(elementId, true);
 
             // Symbol copies count as meshes although they carry no mesh of their own.
-            if (m_QuadeZo.m_nListType.Contains(2) || m_QuadeZo.m_nListType.Contains(3) || m_QuadeZo.m_bSymbol)
+            if (m_QuadeZo.m_nListType.Contains((int)NorsavanListType.MaterialNode) || m_QuadeZo.m_nListType.Contains((int)NorsavanListType.Face) || m_QuadeZo.m_bSymbol)
             {
                 ExportMonitor.IncMeshNum();
             }
@@ -388,7 +388,7 @@ namespace BelroVio
 
             // Assumes OnElementBegin has set m_QuadeZo; a link instance returns Proceed with it
             // left unset.
-            m_QuadeZo.insertType(0, tempEleInstanceNode);
+            m_QuadeZo.insertType((int)NorsavanListType.AddSymbolPushNode, tempEleInstanceNode);
             return RenderNodeAction.Proceed;
         }
 
@@ -396,7 +396,7 @@ namespace BelroVio
         {
             EleInstanceNode tempEleInstanceNode = new EleInstanceNode(node.GetSymbolId(), node.NodeName, node.GetTransform());
 
-            m_QuadeZo.insertType(1, tempEleInstanceNode);
+            m_QuadeZo.insertType((int)NorsavanListType.PopNode, tempEleInstanceNode);
         }
 
         public int m_nSmallStep = -1;
@@ -448,7 +448,7 @@ namespace BelroVio
             tempNorsavanMaterialNode.dCategoryTransparency = (double)categoryTransparency / 100.00;
             tempNorsavanMaterialNode.color = node.Color;
             tempNorsavanMaterialNode.iGlossiness = node.Glossiness;
-            m_QuadeZo.insertType(2, tempNorsavanMaterialNode);
+            m_QuadeZo.insertType((int)NorsavanListType.MaterialNode, tempNorsavanMaterialNode);
         }
 
         public RenderNodeAction OnFaceBegin(FaceNode node)
@@ -499,7 +499,7 @@ namespace BelroVio
                 }
             }
 
-            m_QuadeZo.insertType(3, m_FaceAndPolymesh);
+            m_QuadeZo.insertType((int)NorsavanListType.Face, m_FaceAndPolymesh);
 
             m_FaceAndPolymesh = null;
         }

@@ -625,21 +625,21 @@ namespace QuadeZo
                         needContinue = true;
                         // The step list is rebuilt in the same order InitExportSetting uses, so
                         // the progress indices checked in BeginExport stay valid.
-                        NetMethods.modelKey = (string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "模型key", "");
+                        NetMethods.modelKey = INIMethod.INIHelper.GetIniKeyValue("文件属性", "模型key", "");
                         m_stepsNeedExport = new List<string>
                         {
                             "数据收集",
                             "导出分组"
                         };
-                        if ((string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "空间树", "") == "true")
+                        if (INIMethod.INIHelper.GetIniKeyValue("文件属性", "空间树", "") == "true")
                             m_stepsNeedExport.Add("空间树");
-                        if ((string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "专业树", "") == "true")
+                        if (INIMethod.INIHelper.GetIniKeyValue("文件属性", "专业树", "") == "true")
                             m_stepsNeedExport.Add("专业树");
-                        if ((string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "系统树", "") == "true")
+                        if (INIMethod.INIHelper.GetIniKeyValue("文件属性", "系统树", "") == "true")
                             m_stepsNeedExport.Add("系统树");
-                        if ((string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "轴网", "") == "true")
+                        if (INIMethod.INIHelper.GetIniKeyValue("文件属性", "轴网", "") == "true")
                             m_stepsNeedExport.Add("轴网");
-                        if ((string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "平面视图", "") == "true")
+                        if (INIMethod.INIHelper.GetIniKeyValue("文件属性", "平面视图", "") == "true")
                         {
                             m_stepsNeedExport.Add("平面视图");
                             //1.判断视图是否需要导出，导出按钮按下后判断视图是否需要导出,判断三维场景是否导出
@@ -665,7 +665,7 @@ namespace QuadeZo
                         }
                         m_stepsNeedExport.Add("等待文件上传完成");
 
-                        ProgramConfig.UserFileName = (string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "模型名称", "");
+                        ProgramConfig.UserFileName = INIMethod.INIHelper.GetIniKeyValue("文件属性", "模型名称", "");
                         //进度条的大文件名初始化
                         ExportMonitor.SetBaseData();
 
@@ -697,7 +697,7 @@ namespace QuadeZo
                     {
                         //获取已经保存过的模型参数(名字，平面视图等)
                         needContinue = true;
-                        ProgramConfig.UserFileName = (string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "模型名称", "");
+                        ProgramConfig.UserFileName = INIMethod.INIHelper.GetIniKeyValue("文件属性", "模型名称", "");
 
                         //6.1重新创建模型key
 
@@ -741,15 +741,15 @@ namespace QuadeZo
                             "数据收集",
                             "导出分组"
                         };
-                        if ((string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "空间树", "") == "true")
+                        if (INIMethod.INIHelper.GetIniKeyValue("文件属性", "空间树", "") == "true")
                             m_stepsNeedExport.Add("空间树");
-                        if ((string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "专业树", "") == "true")
+                        if (INIMethod.INIHelper.GetIniKeyValue("文件属性", "专业树", "") == "true")
                             m_stepsNeedExport.Add("专业树");
-                        if ((string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "系统树", "") == "true")
+                        if (INIMethod.INIHelper.GetIniKeyValue("文件属性", "系统树", "") == "true")
                             m_stepsNeedExport.Add("系统树");
-                        if ((string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "轴网", "") == "true")
+                        if (INIMethod.INIHelper.GetIniKeyValue("文件属性", "轴网", "") == "true")
                             m_stepsNeedExport.Add("轴网");
-                        if ((string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "平面视图", "") == "true")
+                        if (INIMethod.INIHelper.GetIniKeyValue("文件属性", "平面视图", "") == "true")
                         {
                             m_stepsNeedExport.Add("平面视图");
                             //1.判断视图是否需要导出，导出按钮按下后判断视图是否需要导出,判断三维场景是否导出
@@ -990,7 +990,7 @@ namespace QuadeZo
 
         private void ExprotDwg(int nSmallStep)
         {
-            string bexportCAD = (string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "平面视图", "");
+            string bexportCAD = INIMethod.INIHelper.GetIniKeyValue("文件属性", "平面视图", "");
             if (bexportCAD != "true")
                 return;
             DataCenter.ExportPlanView(nSmallStep);
@@ -1001,25 +1001,25 @@ namespace QuadeZo
             // Each selected tree is flushed in a fixed order: system, space, discipline, grid.
             // Each is gated by the flag saved in the INI, so resumed runs honour the stored
             // choice.
-            if ((string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "系统树", "") == "true")
+            if (INIMethod.INIHelper.GetIniKeyValue("文件属性", "系统树", "") == "true")
             {
                 DataCenter.ShowDlg(0, true);
                 RevitMEPCollect.Instance.FlushData();
             }
 
-            if ((string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "空间树", "") == "true")
+            if (INIMethod.INIHelper.GetIniKeyValue("文件属性", "空间树", "") == "true")
             {
                 DataCenter.ShowDlg(0, true);
                 RevitLevelCollect.Instance.FlushData();
             }
 
-            if ((string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "专业树", "") == "true")
+            if (INIMethod.INIHelper.GetIniKeyValue("文件属性", "专业树", "") == "true")
             {
                 DataCenter.ShowDlg(0, true);
                 RevitProcedureCollect.Instance.FlushData();
             }
 
-            if ((string)INIMethod.INIHelper.GetIniKeyValue("文件属性", "轴网", "") == "true")
+            if (INIMethod.INIHelper.GetIniKeyValue("文件属性", "轴网", "") == "true")
             {
                 DataCenter.ShowDlg(0, true);
                 RevitGridCollect.Instance.FlushData();
