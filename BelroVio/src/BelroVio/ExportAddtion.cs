@@ -51,7 +51,7 @@ namespace BelroVio
             //开始收集工作
             Start();
 
-            EleInstanceNode m_InstanceNode = null;
+            EleInstanceNode instanceNode = null;
 
             //收集到的构件
             foreach (Element ele in m_FoundElements)
@@ -68,18 +68,18 @@ namespace BelroVio
                     if (IsInstance)
                     {
                         Instance instance = ele as Instance;
-                        m_InstanceNode = new EleInstanceNode(ele.Id, ele.Name, instance.GetTransform());
+                        instanceNode = new EleInstanceNode(ele.Id, ele.Name, instance.GetTransform());
 
                         // AddSymbolPushNode opens an instance bracket; PopNode after the faces closes it,
                         // matching OnInstanceBegin and OnInstanceEnd in ExportContext.
-                        m_QuadeZo.insertType((int)NorsavanListType.AddSymbolPushNode, m_InstanceNode);
+                        m_QuadeZo.insertType((int)NorsavanListType.AddSymbolPushNode, instanceNode);
                     }
 
                     OnMaterialAndPolymesh(ele, IsInstance);
                     if (IsInstance)
                     {
                         m_QuadeZo.insertType((int)NorsavanListType.PopNode, null);
-                        m_InstanceNode = null;
+                        instanceNode = null;
                     }
                 }
                 // Runs even when the element produced no faces, so an element without solids still
@@ -99,8 +99,8 @@ namespace BelroVio
         {
             try
             {
-                View3D m_3Dview = m_exportDeacon.Doc.ActiveView as View3D;
-                if (m_3Dview.IsSectionBoxActive)
+                View3D view3D = m_exportDeacon.Doc.ActiveView as View3D;
+                if (view3D.IsSectionBoxActive)
                 {
                     BoundingBoxXYZ bb = room.get_BoundingBox(m_exportDeacon.Doc.ActiveView);
                     // Both corners are shifted by the transform origin only, which assumes an
@@ -108,7 +108,7 @@ namespace BelroVio
                     // outlines can be compared.
                     Outline outline = new Outline(bb.Min + bb.Transform.Origin, bb.Max + bb.Transform.Origin);
 
-                    BoundingBoxXYZ bbSection = m_3Dview.GetSectionBox();
+                    BoundingBoxXYZ bbSection = view3D.GetSectionBox();
                     bbSection.Min += bbSection.Transform.Origin;
                     bbSection.Max += bbSection.Transform.Origin;
 
@@ -291,17 +291,17 @@ namespace BelroVio
             }
 
 
-            foreach (GeometryObject tmp in geometryObjects)
+            foreach (GeometryObject geometryObject in geometryObjects)
             {
                 // An exact type match is required; objects that are not exactly Solid are skipped.
-                if (tmp.GetType().Equals(typeof(Solid)) == false)
+                if (geometryObject.GetType().Equals(typeof(Solid)) == false)
                 {
                     continue;
                 }
-                System.Collections.IEnumerator it3 = (tmp as Solid).Faces.GetEnumerator();
-                while (it3.MoveNext())
+                System.Collections.IEnumerator faces = (geometryObject as Solid).Faces.GetEnumerator();
+                while (faces.MoveNext())
                 {
-                    Face face = (Face)it3.Current;
+                    Face face = (Face)faces.Current;
                     ElementId matId = ElementId.InvalidElementId;
 
                     if (face.MaterialElementId != ElementId.InvalidElementId)
@@ -412,15 +412,15 @@ namespace BelroVio
         private void OnMaterial(ElementId materialId)
         {
             // 这里 并不是实际的材质信息导出，相反只是一项额外信息2级信息。具体参考 QuadeZo和BosManagerElementGroup相关类
-            NorsavanMaterialNode m_MaterialNode = new NorsavanMaterialNode();
-            m_MaterialNode.materialType = NorsavanMaterialNode.MaterialType.Normal;
-            m_MaterialNode.MaterialId = materialId;
-            m_MaterialNode.color = new Color(0, 0, 0);
+            NorsavanMaterialNode materialNode = new NorsavanMaterialNode();
+            materialNode.materialType = NorsavanMaterialNode.MaterialType.Normal;
+            materialNode.MaterialId = materialId;
+            materialNode.color = new Color(0, 0, 0);
             // Every extra-export material gets black with 0.90 transparency, so these meshes show
             // as a see-through overlay whatever the real material is.
-            m_MaterialNode.dTransparency = 0.90;
+            materialNode.dTransparency = 0.90;
 
-            m_QuadeZo.insertType((int)NorsavanListType.MaterialNode, m_MaterialNode);
+            m_QuadeZo.insertType((int)NorsavanListType.MaterialNode, materialNode);
         }
 
         private void OnPolymesh(Autodesk.Revit.DB.Face face, ElementId materialId)
@@ -431,26 +431,26 @@ namespace BelroVio
 
             // 0.4 is the level of detail passed to Triangulate, which sets how finely faces are
             // split.
-            Mesh m_mesh = face.Triangulate(0.4);
-            if (m_mesh == null)
+            Mesh mesh = face.Triangulate(0.4);
+            if (mesh == null)
             {
                 return;
             }
-            for (int nTriangles = 0; nTriangles < m_mesh.NumTriangles; nTriangles++)
+            for (int nTriangles = 0; nTriangles < mesh.NumTriangles; nTriangles++)
             {
-                MeshTriangle tmp = m_mesh.get_Triangle(nTriangles);
-                int pt0 = (int)tmp.get_Index(0);
-                int pt1 = (int)tmp.get_Index(1);
-                int pt2 = (int)tmp.get_Index(2);
+                MeshTriangle triangle = mesh.get_Triangle(nTriangles);
+                int pt0 = (int)triangle.get_Index(0);
+                int pt1 = (int)triangle.get_Index(1);
+                int pt2 = (int)triangle.get_Index(2);
                 m_FaceAndPolymesh.m_ListFaceNode.Add(new TriangleFaceNode(pt0, pt1, pt2));
             }
 
-            foreach (XYZ i in m_mesh.Vertices)
+            foreach (XYZ vertex in mesh.Vertices)
             {
-                m_FaceAndPolymesh.m_ListPoints.Add(i);
+                m_FaceAndPolymesh.m_ListPoints.Add(vertex);
 
                 // 求出点的UV坐标
-                IntersectionResult objectIntersectPoint = face.Project(i);
+                IntersectionResult objectIntersectPoint = face.Project(vertex);
                 if (objectIntersectPoint != null)
                     m_FaceAndPolymesh.m_ListUVs.Add(objectIntersectPoint.UVPoint);
                 else

@@ -165,8 +165,8 @@ namespace BelroVio
                 System.Collections.IEnumerator it = fi.MEPModel.ConnectorManager.Connectors.GetEnumerator();
                 if (it.MoveNext())
                 { 
-                    Element m_MEPSystem = (it.Current as Connector).MEPSystem;
-                    symbolId += "_" + m_MEPSystem.Id.IntegerValue.ToString();
+                    Element mepSystem = (it.Current as Connector).MEPSystem;
+                    symbolId += "_" + mepSystem.Id.IntegerValue.ToString();
                 }
             }
             catch (Exception e1)
@@ -234,11 +234,11 @@ namespace BelroVio
                         // the next branch keeps this QuadeZo if the element is new.
                         m_QuadeZo = new QuadeZo.QuadeZo();
                         // 类别的线条(此处是否属于线性，还是类别线信息)
-                        NorsavanMaterialNode m_MaterialNode = new NorsavanMaterialNode();
-                        m_MaterialNode.materialType = NorsavanMaterialNode.MaterialType.Line;
-                        m_MaterialNode.MaterialId = catSet.ProjectionLinePatternId;
-                        m_MaterialNode.color = catSet.ProjectionLineColor;
-                        m_QuadeZo.insertType((int)NorsavanListType.PatternNode, m_MaterialNode);
+                        NorsavanMaterialNode lineNode = new NorsavanMaterialNode();
+                        lineNode.materialType = NorsavanMaterialNode.MaterialType.Line;
+                        lineNode.MaterialId = catSet.ProjectionLinePatternId;
+                        lineNode.color = catSet.ProjectionLineColor;
+                        m_QuadeZo.insertType((int)NorsavanListType.PatternNode, lineNode);
                     }
 
                     categoryTransparency = catSet.Transparency;
@@ -317,18 +317,18 @@ namespace BelroVio
 
                 if (tempQuadeZoGroup.m_DicSymbol.ContainsKey(symbolId))
                 {
-                    QuadeZo.QuadeZo tempBoseElement = tempQuadeZoGroup.m_DicSymbol[symbolId];
+                    QuadeZo.QuadeZo symbolOwner = tempQuadeZoGroup.m_DicSymbol[symbolId];
 
                     // Copies share data only when the first one actually has materials or meshes;
                     // otherwise the element is skipped with no data.
-                    if (tempBoseElement.m_nListType.Contains((int)NorsavanListType.MaterialNode) || tempBoseElement.m_nListType.Contains((int)NorsavanListType.Face))
+                    if (symbolOwner.m_nListType.Contains((int)NorsavanListType.MaterialNode) || symbolOwner.m_nListType.Contains((int)NorsavanListType.Face))
                     {
                         m_QuadeZo.m_bSymbol = true;
-                        if (tempBoseElement.m_listSybolElement == null)
+                        if (symbolOwner.m_listSybolElement == null)
                         {
-                            tempBoseElement.m_listSybolElement = new List<QuadeZo.QuadeZo>();
+                            symbolOwner.m_listSybolElement = new List<QuadeZo.QuadeZo>();
                         }
-                        tempBoseElement.m_listSybolElement.Add(m_QuadeZo);
+                        symbolOwner.m_listSybolElement.Add(m_QuadeZo);
                     }
 
                     // Skip stops the exporter from sending faces again for an already exported
@@ -368,7 +368,6 @@ namespace BelroVio
             {
                 Category cg = item.Category;
 
-                int c = 1;
                 // 下面的判断的 cg 不能移到 if 中，false 分支可能没有val
                 if (cg != null && cg.Id.IntegerValue == (int)BuiltInCategory.OST_GenericModel && item is FamilyInstance)
                 {
@@ -376,7 +375,7 @@ namespace BelroVio
 
                     if (!ExportMonitor._FamilyInstanceRecord.ContainsKey(key))
                     {
-                        ExportMonitor._FamilyInstanceRecord.Add(key, c);
+                        ExportMonitor._FamilyInstanceRecord.Add(key, 1);
                     }
                 }
             }

@@ -208,9 +208,9 @@ namespace BelroVio
                 }
                 else
                 {
-                    Element element1 = element;
-                    string fullName = GetFullName(element, ref element1);
-                    var levelId = RevitLevelCollect.Instance.GetBaseLevelIdForElement(element1);
+                    Element elementRoot = element;
+                    string fullName = GetFullName(element, ref elementRoot);
+                    var levelId = RevitLevelCollect.Instance.GetBaseLevelIdForElement(elementRoot);
                     if (levelId != null)
                     {
                         string name = element.Name;
@@ -219,11 +219,11 @@ namespace BelroVio
                             name = (element as FamilyInstance).Symbol.FamilyName + ":" + name;
                         }
                         string category = revitEntire.GetType();
-                        // element1 stays equal to element when there is no parent, so the category
+                        // elementRoot stays equal to element when there is no parent, so the category
                         // then comes from the element itself, not from the component type.
-                        if (element1 != null)
+                        if (elementRoot != null)
                         {
-                            category = element1.Category.Name;
+                            category = elementRoot.Category.Name;
                         }
 
                         // The parent chain prefix comes before the element's own family and type
