@@ -53,7 +53,7 @@ namespace BralaVo
         /// <summary>
         /// Stays six zeros when the element has no bounding box.
         /// </summary>
-        private string str = "0 0 0 0 0 0";
+        private string strBoundingBox = "0 0 0 0 0 0";
         private string memberId = "";
         private string familyName = "";
         private string familySymbol = "";
@@ -81,11 +81,11 @@ namespace BralaVo
             {
                 // Size per file is 1500, lowered to 1000 once more than 1500 elements are
                 // exported.
-                int lFile = 1500;
+                int sizePerFile = 1500;
                 if (QuadeZo.QuadeZoGroup.s_nExportCount > 1500)
-                    lFile = 1000;
+                    sizePerFile = 1000;
 
-                s_ComponentWriter = new CollectWriter("components", lFile, 2);
+                s_ComponentWriter = new CollectWriter("components", sizePerFile, 2);
                 s_ComponentWriter.SetFloderPath(DataCenter.TmpOutputDir);
             }
 
@@ -102,17 +102,17 @@ namespace BralaVo
                     NorsavanProperty.GroupEnd(-1);
                     NorsavanMaterial.GroupEnd(-1);
 
-                    int lFile = 1500;
+                    int sizePerFile = 1500;
                     if (QuadeZo.QuadeZoGroup.s_nExportCount > 1500)
-                        lFile = 1000;
+                        sizePerFile = 1000;
 
-                    s_ComponentWriter.SizePreFile = lFile;
+                    s_ComponentWriter.SizePreFile = sizePerFile;
                 }
             }
 
             if (m_element is FamilyInstance)
             {
-                m_elemenTransform = ((m_element as FamilyInstance) as Instance).GetTransform();
+                m_elemenTransform = (m_element as FamilyInstance).GetTransform();
                 try
                 {
                     // Inverse can throw for a non-invertible transform; ActiveTransform then stays
@@ -212,7 +212,7 @@ namespace BralaVo
 
                 // toJson splits this on spaces and parses six numbers, so the format must stay six
                 // space-separated values.
-                str = string.Format("{0} {1} {2} {3} {4} {5}", x1, y1, z1, x2, y2, z2);
+                strBoundingBox = string.Format("{0} {1} {2} {3} {4} {5}", x1, y1, z1, x2, y2, z2);
             }
 
             // Member ids are written space-separated with a trailing space; toJson trims it before
@@ -288,7 +288,7 @@ namespace BralaVo
             _mapAttributeItem.Add("BuildInCategory", strEleInfo);
             _mapAttributeItem.Add("type", typeName);
             _mapAttributeItem.Add("Id", m_strElementID);
-            _mapAttributeItem.Add("BoundingBox", str);
+            _mapAttributeItem.Add("BoundingBox", strBoundingBox);
             if (memberId != "")
                 _mapAttributeItem.Add("MemberId", memberId);
             _mapAttributeItem.Add("familyName", familyName);
@@ -405,31 +405,31 @@ namespace BralaVo
                 {
                     // The six values are in feet and are written in millimetres as minBoundary and
                     // maxBoundary.
-                    string[] _strs = item.Value.TrimEnd().Split(' ');
-                    JArray ja1 = new JArray();
+                    string[] values = item.Value.TrimEnd().Split(' ');
+                    JArray minBoundary = new JArray();
 
-                    ja1.Add(ExportUtility.Feet2mm(double.Parse(_strs[0])));
-                    ja1.Add(ExportUtility.Feet2mm(double.Parse(_strs[1])));
-                    ja1.Add(ExportUtility.Feet2mm(double.Parse(_strs[2])));
+                    minBoundary.Add(ExportUtility.Feet2mm(double.Parse(values[0])));
+                    minBoundary.Add(ExportUtility.Feet2mm(double.Parse(values[1])));
+                    minBoundary.Add(ExportUtility.Feet2mm(double.Parse(values[2])));
 
-                    obj.Add("minBoundary", ja1);
+                    obj.Add("minBoundary", minBoundary);
 
-                    JArray ja2 = new JArray();
-                    ja2.Add(ExportUtility.Feet2mm(double.Parse(_strs[3])));
-                    ja2.Add(ExportUtility.Feet2mm(double.Parse(_strs[4])));
-                    ja2.Add(ExportUtility.Feet2mm(double.Parse(_strs[5])));
-                    obj.Add("maxBoundary", ja2);
+                    JArray maxBoundary = new JArray();
+                    maxBoundary.Add(ExportUtility.Feet2mm(double.Parse(values[3])));
+                    maxBoundary.Add(ExportUtility.Feet2mm(double.Parse(values[4])));
+                    maxBoundary.Add(ExportUtility.Feet2mm(double.Parse(values[5])));
+                    obj.Add("maxBoundary", maxBoundary);
                 }
                 else if (item.Key == "MemberId")
                 {
-                    JArray ja1 = new JArray();
-                    string[] _strs = item.Value.TrimEnd().Split(' ');
-                    foreach(string str in _strs)
+                    JArray memberIds = new JArray();
+                    string[] values = item.Value.TrimEnd().Split(' ');
+                    foreach(string id in values)
                     {
-                        ja1.Add(str);
+                        memberIds.Add(id);
                     }
 
-                    obj.Add("MemberId", ja1);
+                    obj.Add("MemberId", memberIds);
                 }
                 else
                 {
@@ -454,24 +454,24 @@ namespace BralaVo
             if (m_element is FamilyInstance)
             {
                 // FamilyProperty holds the family's id, with the link prefix for linked elements.
-                int id = ((m_element as FamilyInstance).Symbol.Family as Element).Id.IntegerValue;
+                int id = (m_element as FamilyInstance).Symbol.Family.Id.IntegerValue;
                 obj.Add("FamilyProperty", display + id);
             }
 
-            JArray jam = new JArray();
+            JArray matrix = new JArray();
             foreach (double d in SoldaRio.Convert.MatrixAsDoubleArray(transform, true))
             {
-                jam.Add(d);
+                matrix.Add(d);
             }
 
-            obj.Add("matrix", jam);
+            obj.Add("matrix", matrix);
 
-            JArray jan = new JArray();
+            JArray nodes = new JArray();
             for (int i = 0; i < _lstNodeIndex.Count; i++)
             {
-                jan.Add(_lstNodeIndex[i]);
+                nodes.Add(_lstNodeIndex[i]);
             }
-            obj.Add("Nodes", jan);
+            obj.Add("Nodes", nodes);
 
             return obj;
         }

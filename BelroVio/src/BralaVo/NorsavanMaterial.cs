@@ -27,7 +27,7 @@ namespace BralaVo
         public string m_strMaterialID = "";
         public Color m_color;
         public bool m_bContinu = true;
-        public NorsavanMaterialNode m_bMaterialNode;
+        public NorsavanMaterialNode m_MaterialNode;
 
         private string m_strType = "";
         private double m_dTransparency;
@@ -178,7 +178,7 @@ namespace BralaVo
 
         public void Dispose()
         {
-            m_bMaterialNode = null;
+            m_MaterialNode = null;
         }
     }
 }

@@ -83,17 +83,17 @@ namespace BralaVo
         /// <summary>
         /// 材质和网格
         /// </summary>
-        public void NodeExprot(string str)
+        public void NodeExprot(string strMaterialID)
         {
-            m_strMaterialID = str;
+            m_strMaterialID = strMaterialID;
         }
 
         /// <summary>
         /// 材质和网格和渲染模式
         /// </summary>
-        public void NodeExprot(string str, NorsavanFaceAndPolymesh.Patterns patterns)
+        public void NodeExprot(string strMaterialID, NorsavanFaceAndPolymesh.Patterns patterns)
         {
-            m_strMaterialID = str;
+            m_strMaterialID = strMaterialID;
 
             this.m_strFillPatternID = patterns.m_strFillPatternID;
             this.m_FillPatternColor = patterns.m_FillPatternColor;
@@ -186,42 +186,39 @@ namespace BralaVo
             //【材质数据的传输】
             jo.Add("material", m_strMaterialID);
 
-            JObject joAction = jo;
-
             // 变换矩阵的数据输出
-            JArray ja = new JArray();
-            double[] dArr = SoldaRio.Convert.MatrixAsDoubleArray(_GeometryTransform, false);
-            foreach (double value in dArr)
+            JArray matrix = new JArray();
+            foreach (double value in SoldaRio.Convert.MatrixAsDoubleArray(_GeometryTransform, false))
             {
-                ja.Add(value);
+                matrix.Add(value);
             }
-            joAction.Add("matrix", ja);
+            jo.Add("matrix", matrix);
 
             // Pattern IDs start empty, so nodes set through the one-argument NodeExprot write only
             // geometry, material and matrix. Each pattern entry is written as "id_R_G_B", for
             // example "12_255_0_0".
             if (!string.IsNullOrEmpty(m_strFillPatternID))
             {
-                joAction.Add("FillPattern", m_strFillPatternID + "_" +
+                jo.Add("FillPattern", m_strFillPatternID + "_" +
                     m_FillPatternColor.Red + "_" + m_FillPatternColor.Green + "_" +
                     m_FillPatternColor.Blue);
             }
 
             if (!string.IsNullOrEmpty(m_strBackgroundFillPatternID))
             {
-                joAction.Add("BackgroundFillPattern", m_strBackgroundFillPatternID + "_" +
+                jo.Add("BackgroundFillPattern", m_strBackgroundFillPatternID + "_" +
                     m_BackgroundFillPatternColor.Red + "_" + m_BackgroundFillPatternColor.Green + "_" +
                     m_BackgroundFillPatternColor.Blue);
             }
 
             if (!string.IsNullOrEmpty(m_strLineID))
             {
-                joAction.Add("LinePattern", m_strLineID + "_" +
+                jo.Add("LinePattern", m_strLineID + "_" +
                     m_LineColor.Red + "_" + m_LineColor.Green + "_" +
                     m_LineColor.Blue);
             }
 
-            return joAction;
+            return jo;
         }
         #endregion
 

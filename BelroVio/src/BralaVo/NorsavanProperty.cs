@@ -128,17 +128,17 @@ namespace BralaVo
 
         public void PropertyExprot()
         {
-            string str = "";
+            string linkPrefix = "";
             // Same link prefix as the ElementId value built in InitPropertyByElement, so records
             // from different linked models get distinct keys.
             if (ExportMonitor.IsInLinkedFile)
-                str = ExportMonitor.RvtLinkId + "_";
+                linkPrefix = ExportMonitor.RvtLinkId + "_";
             // Converting the element list first matters: this call clears _attributes but keeps
             // _attributesFamily for the second call.
             JObject jObjectOut = toJson(_attributes);
             lock (s_LockPropertyWriter)
             {
-                s_PropertyWriter.FlushOneData(str + m_strElementID, jObjectOut);
+                s_PropertyWriter.FlushOneData(linkPrefix + m_strElementID, jObjectOut);
             }
             // Null when the element is not a family instance or its family was already written in
             // this group.
@@ -147,7 +147,7 @@ namespace BralaVo
                 JObject jObjectOut2 = toJson(_attributesFamily, true);
                 lock (s_LockPropertyWriter)
                 {
-                    s_PropertyWriter.FlushOneData(str + m_strElementFamilyID, jObjectOut2);
+                    s_PropertyWriter.FlushOneData(linkPrefix + m_strElementFamilyID, jObjectOut2);
                 }
             }
             // Releases both lists, so RevitAPIRead must run again before the next export.
@@ -370,17 +370,15 @@ namespace BralaVo
         //初始化属性信息 传当前图元、当前属性列表
         public bool InitPropertyByElement(Document document, Element element, List<_attributeGroup> attribute)
         {
-            string str = "";
+            string linkPrefix = "";
             if (ExportMonitor.IsInLinkedFile)
-                str = ExportMonitor.RvtLinkId.ToString() + "_";
+                linkPrefix = ExportMonitor.RvtLinkId.ToString() + "_";
             // In linked models the id gets the link id and "_" in front, matching the key
             // PropertyExprot writes under.
-            Add("拓展属性", "ElementId", str + element.Id.ToString(), attribute);
+            Add("拓展属性", "ElementId", linkPrefix + element.Id.ToString(), attribute);
             Add("拓展属性", "UniqueId", element.UniqueId, attribute);
 
-            IList<Parameter> _attParam = new List<Parameter>();
-            _attParam = element.GetOrderedParameters();
-            _AddParamater(_attParam, attribute);
+            _AddParamater(element.GetOrderedParameters(), attribute);
 
             // Only host object types carry a layer build-up. Other types, and elements without a
             // type, skip it.
@@ -417,9 +415,7 @@ namespace BralaVo
 
             // Parameters come from the Family element itself, not from the instance or its symbol.
             Element pElem = document.GetElement(familyId);
-            IList<Parameter> _attParam = new List<Parameter>();
-            _attParam = pElem.GetOrderedParameters();
-            _AddParamater(_attParam, attribute);
+            _AddParamater(pElem.GetOrderedParameters(), attribute);
             return true;
         }
 

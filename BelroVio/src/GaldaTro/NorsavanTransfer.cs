@@ -41,11 +41,11 @@ namespace GaldaTro
         {
             // 取SVD分解
             double H11 = 0.0, H12 = 0.0, H13 = 0.0, H21 = 0.0, H22 = 0.0, H23 = 0.0, H31 = 0.0, H32 = 0.0, H33 = 0.0;
-            int num = A.Count;
+            int pointCount = A.Count;
 
             // An empty A yields identity, which also keeps the stride division below from dividing
             // by zero.
-            if (num == 0)
+            if (pointCount == 0)
             {
                 return Transform.Identity;
             }
@@ -53,12 +53,12 @@ namespace GaldaTro
             // Samples about 10% of the pairs, but at least 20 (or all of them when there are
             // fewer). For 1000 points the stride is 10, so 100 pairs are used. For 50 points the
             // stride is 50/20 = 2, so 25 pairs are used. For 5 points the stride is 1.
-            int _t6 = (int)(num * 0.1);
-            if (_t6 < 20)
-                _t6 = Math.Min(20, num);
-             _t6 = num / _t6;
+            int stride = (int)(pointCount * 0.1);
+            if (stride < 20)
+                stride = Math.Min(20, pointCount);
+             stride = pointCount / stride;
 
-            for (int i = 0; i < num; i += _t6)
+            for (int i = 0; i < pointCount; i += stride)
             {
                 XYZ a = A[i];
                 XYZ b = B[i];
@@ -99,9 +99,9 @@ namespace GaldaTro
             // basis vectors therefore puts column k of the fitted R into basis k.
             R = R.Inverse();
             Transform t = Transform.Identity;
-            t.set_Basis(0, new XYZ((double)R[0, 0], (double)R[0, 1], (double)R[0, 2]));
-            t.set_Basis(1, new XYZ((double)R[1, 0], (double)R[1, 1], (double)R[1, 2]));
-            t.set_Basis(2, new XYZ((double)R[2, 0], (double)R[2, 1], (double)R[2, 2]));
+            t.set_Basis(0, new XYZ(R[0, 0], R[0, 1], R[0, 2]));
+            t.set_Basis(1, new XYZ(R[1, 0], R[1, 1], R[1, 2]));
+            t.set_Basis(2, new XYZ(R[2, 0], R[2, 1], R[2, 2]));
 
             BelroVio.ExportMonitor.IncCheckRepeadTimes(1);
             return t;
@@ -170,8 +170,8 @@ namespace GaldaTro
                 double uu = u.DotProduct(u);
 
                 XYZ v = a - to;
-                double vvv = v.DotProduct(v);
-                double factor0 = 2.0f / uu, factor1 = 2.0f / vvv;
+                double vv = v.DotProduct(v);
+                double factor0 = 2.0f / uu, factor1 = 2.0f / vv;
                 double factor2 = factor0 * factor1 * u.DotProduct(v);
 
                 double[] firstVec = { u.X, u.Y, u.Z };

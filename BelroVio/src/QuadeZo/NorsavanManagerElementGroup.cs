@@ -179,7 +179,7 @@ namespace QuadeZo
                         
                     }
                     elementGroup.NorsavanGroupClear();
-                    DataCenter.ShowDlg((((double)nCurCount) / ((double)m_listElementGroups.Count)) * 100, false);
+                    DataCenter.ShowDlg((double)nCurCount / m_listElementGroups.Count * 100, false);
                 }
         }
 
@@ -191,14 +191,14 @@ namespace QuadeZo
         {
             if(NorsavanComponent.s_ComponentWriter != null)
             {
-                int n = 1500;
+                int sizePerFile = 1500;
 
                 if (QuadeZoGroup.s_nExportCount > 1500)
                 {
-                    n = m_nElementCount;
+                    sizePerFile = m_nElementCount;
                 }
 
-                NorsavanComponent.s_ComponentWriter.SizePreFile = n;
+                NorsavanComponent.s_ComponentWriter.SizePreFile = sizePerFile;
             }
         }
 
@@ -342,9 +342,9 @@ namespace QuadeZo
 
         private void RevitAPIRead(QuadeZo quadeZo)
         {
-            NorsavanProperty propery = new NorsavanProperty();
-            propery.RevitAPIRead(quadeZo.m_elementId);
-            quadeZo.m_norsavanProperty = propery;
+            NorsavanProperty property = new NorsavanProperty();
+            property.RevitAPIRead(quadeZo.m_elementId);
+            quadeZo.m_norsavanProperty = property;
 
             //Revit只存一个组件，如果有多个复制组件节点取名-dup_ID，导出代理通过脚本合并
             NorsavanComponent component = null;
@@ -396,18 +396,18 @@ namespace QuadeZo
                             material.m_bContinu = false;
                         }
 
-                        material.m_bMaterialNode = materialNode;
+                        material.m_MaterialNode = materialNode;
                         materialNode.m_norsavanMaterial = material;
 
                         break;
                     case (int)NorsavanListType.Face:
 
-                        NorsavanFaceAndPolymesh prm = (NorsavanFaceAndPolymesh)quadeZo.m_objListType[nIndex];
-                        prm.m_norsavanComponent = component;
+                        NorsavanFaceAndPolymesh faceAndPolymesh = (NorsavanFaceAndPolymesh)quadeZo.m_objListType[nIndex];
+                        faceAndPolymesh.m_norsavanComponent = component;
 
                         NorsavanGeometry geometry = new NorsavanGeometry();
-                        geometry.RevitAPIRead(prm);
-                        prm.m_norsavanGeometry = geometry;
+                        geometry.RevitAPIRead(faceAndPolymesh);
+                        faceAndPolymesh.m_norsavanGeometry = geometry;
 
                         break;
                     case (int)NorsavanListType.PatternNode:
@@ -431,9 +431,9 @@ namespace QuadeZo
         /// Runs on a pool thread. Nodes are handled in their recorded order, so transforms pushed
         /// and popped and pattern materials seen earlier affect the faces that follow them.
         /// </summary>
-        private void ExprotElement(object bElement)
+        private void ExprotElement(object state)
         {
-            QuadeZo element = (QuadeZo)bElement;
+            QuadeZo element = (QuadeZo)state;
 
            
             if(element.m_bSymbol == false)
@@ -460,8 +460,8 @@ namespace QuadeZo
                     case (int)NorsavanListType.Curve:
                         continue;
                     case (int)NorsavanListType.AddSymbolPushNode:
-                        EleInstanceNode elenode = (EleInstanceNode)element.m_objListType[nIndex];
-                        element.m_norsavanComponent.ActiveTransform = element.m_norsavanComponent.ActiveTransform.Multiply(elenode.transform);
+                        EleInstanceNode pushNode = (EleInstanceNode)element.m_objListType[nIndex];
+                        element.m_norsavanComponent.ActiveTransform = element.m_norsavanComponent.ActiveTransform.Multiply(pushNode.transform);
                         
                         break;
                     case (int)NorsavanListType.PopNode:
@@ -559,23 +559,23 @@ namespace QuadeZo
 
                     if (element.m_listSybolElement != null)
                     {
-                        foreach (QuadeZo bose in element.m_listSybolElement)
+                        foreach (QuadeZo symbolCopy in element.m_listSybolElement)
                         {
-                            if (bose.m_norsavanComponent == null)
+                            if (symbolCopy.m_norsavanComponent == null)
                             {
-                                bose.m_norsavanComponent = new NorsavanComponent(bose.m_elementId);
+                                symbolCopy.m_norsavanComponent = new NorsavanComponent(symbolCopy.m_elementId);
                             }
 
                             
-                            bose.m_norsavanComponent.SetNodes(element.m_norsavanComponent.GetNodes());
+                            symbolCopy.m_norsavanComponent.SetNodes(element.m_norsavanComponent.GetNodes());
 
-                            if (bose.m_norsavanComponent.m_bOver)
+                            if (symbolCopy.m_norsavanComponent.m_bOver)
                             {
-                                bose.m_norsavanComponent.ComponetExprot();
+                                symbolCopy.m_norsavanComponent.ComponetExprot();
                             }
                             else
                             {
-                                bose.m_bSymbol = false;
+                                symbolCopy.m_bSymbol = false;
                             }
                         }
                     }
@@ -604,64 +604,64 @@ namespace QuadeZo
                     || element.m_nListType.Contains((int)NorsavanListType.Face)
                     || element.m_bSymbol)
                 {
-                    Element doorElement = ExportContext.m_exportDeacon.Doc.GetElement(element.m_elementId);
+                    Element revitElement = ExportContext.m_exportDeacon.Doc.GetElement(element.m_elementId);
 
                  
                     // The category is compared through GetHashCode as its built-in category id.
-                    if (doorElement.Category != null && (int)(BuiltInCategory)doorElement.Category.GetHashCode() == (int)BuiltInCategory.OST_Grids)
+                    if (revitElement.Category != null && revitElement.Category.GetHashCode() == (int)BuiltInCategory.OST_Grids)
                     {
-                        RevitGridCollect.Instance.Add(doorElement.Id);
+                        RevitGridCollect.Instance.Add(revitElement.Id);
                     }
 
-                    if (doorElement.Category != null)
+                    if (revitElement.Category != null)
                     {
-                        RevitProcedureCollect.Instance.AddElement((BuiltInCategory)doorElement.Category.GetHashCode(), ExportMonitor.GetDisplayId(doorElement.Id, false));
+                        RevitProcedureCollect.Instance.AddElement((BuiltInCategory)revitElement.Category.GetHashCode(), ExportMonitor.GetDisplayId(revitElement.Id, false));
                     }
                     try
                     {
-                        bool flag = false;
-                        FamilyInstance instance = doorElement as FamilyInstance;
+                        bool isSkip = false;
+                        FamilyInstance instance = revitElement as FamilyInstance;
                         if (instance != null)
                         {
-                            Element element2 = instance.SuperComponent;
+                            Element root = instance.SuperComponent;
                             // Family instances that have sub-components or a parent are named
                             // after their root and filed under the root's level.
-                            if ((instance.GetSubComponentIds().Count > 0) || (element2 != null))
+                            if ((instance.GetSubComponentIds().Count > 0) || (root != null))
                             {
-                                flag = true;
+                                isSkip = true;
                             }
                         }
-                        if (!flag)
+                        if (!isSkip)
                         {
                             //不是父组件，直接进行归属操作
-                            ElementId baseLevelIdForElement = RevitLevelCollect.Instance.GetBaseLevelIdForElement(doorElement);
-                            if ((baseLevelIdForElement != null) && !RevitLevelCollect.Instance.AddElementToLevel(baseLevelIdForElement, NorsavanComponent.GetCategoryName(doorElement), ExportMonitor.GetDisplayId(doorElement.Id, false), doorElement.Name))
+                            ElementId baseLevelIdForElement = RevitLevelCollect.Instance.GetBaseLevelIdForElement(revitElement);
+                            if ((baseLevelIdForElement != null) && !RevitLevelCollect.Instance.AddElementToLevel(baseLevelIdForElement, NorsavanComponent.GetCategoryName(revitElement), ExportMonitor.GetDisplayId(revitElement.Id, false), revitElement.Name))
                             {
-                                throw new Exception(doorElement.Name);
+                                throw new Exception(revitElement.Name);
                             }
                         }
                         else
                         {
                             //是父组件，获得root之后进行归属操作
-                            Element element3 = doorElement;
-                            string str = this.GetFullName(doorElement,ref element3);
-                            ElementId id3 = RevitLevelCollect.Instance.GetBaseLevelIdForElement(element3);
-                            if (id3 != null)
+                            Element elementRoot = revitElement;
+                            string fullName = this.GetFullName(revitElement,ref elementRoot);
+                            ElementId levelId = RevitLevelCollect.Instance.GetBaseLevelIdForElement(elementRoot);
+                            if (levelId != null)
                             {
-                                string name = doorElement.Name;
-                                if (doorElement is FamilyInstance)
+                                string name = revitElement.Name;
+                                if (revitElement is FamilyInstance)
                                 {
-                                    name = (doorElement as FamilyInstance).Symbol.FamilyName + ":" + name;
+                                    name = (revitElement as FamilyInstance).Symbol.FamilyName + ":" + name;
                                 }
-                                string str3 = NorsavanComponent.GetCategoryName(doorElement);
-                                if (element3 != null)
+                                string category = NorsavanComponent.GetCategoryName(revitElement);
+                                if (elementRoot != null)
                                 {
-                                    str3 = element3.Category.Name;
+                                    category = elementRoot.Category.Name;
                                 }
-                                name = str + name;
-                                if (!RevitLevelCollect.Instance.AddElementToLevel(id3, str3, ExportMonitor.GetDisplayId(doorElement.Id, false), name))
+                                name = fullName + name;
+                                if (!RevitLevelCollect.Instance.AddElementToLevel(levelId, category, ExportMonitor.GetDisplayId(revitElement.Id, false), name))
                                 {
-                                    throw new Exception(doorElement.Name);
+                                    throw new Exception(revitElement.Name);
                                 }
                             }
                         }
@@ -670,7 +670,7 @@ namespace QuadeZo
                     {
                         LogManager.Info("没有获取到楼层信息：", exception.Message);
                     }
-                    RevitMEPCollect.Instance.InsertElementId(doorElement.Id);
+                    RevitMEPCollect.Instance.InsertElementId(revitElement.Id);
                 }
             }
         }
@@ -681,25 +681,25 @@ namespace QuadeZo
         /// </summary>
         public string GetFullName(Element element,ref Element elementRoot)
         {
-            string rstr = "";
+            string fullName = "";
             if (element is FamilyInstance)
             {
-                Element elementSupper = (element as FamilyInstance).SuperComponent;
-                if(elementSupper != null)
+                Element root = (element as FamilyInstance).SuperComponent;
+                if(root != null)
                 {
-                    elementRoot = elementSupper;
-                    rstr =  (elementSupper as FamilyInstance).Symbol.FamilyName +":"+elementSupper.Name + "\r" + elementSupper.Id.ToString() + "\r";
+                    elementRoot = root;
+                    fullName =  (root as FamilyInstance).Symbol.FamilyName +":"+root.Name + "\r" + root.Id.ToString() + "\r";
                 }
-                if(elementSupper is FamilyInstance)
+                if(root is FamilyInstance)
                 {
-                    rstr = GetFullName(elementSupper,ref elementRoot) + rstr;
+                    fullName = GetFullName(root,ref elementRoot) + fullName;
                 }
             }
             else
             {
                 return "";
             }
-            return rstr;
+            return fullName;
         }
     }
 

@@ -48,12 +48,11 @@ namespace SoldaRio
                 BelroVio.LogManager.Debug(new string[] { "实体转换矩阵存在异常，已使用单位矩阵替代：", ex.Message });
             }
 
-            string gao = string.Format("{0}${1}${2}$0${3}${4}${5}$0${6}${7}${8}$0${9}${10}${11}$1",
+            return string.Format("{0}${1}${2}$0${3}${4}${5}$0${6}${7}${8}$0${9}${10}${11}$1",
                  x.X, x.Y, x.Z,
                  y.X, y.Y, y.Z,
                  z.X, z.Y, z.Z,
                  origin.X, origin.Y, origin.Z);
-            return gao;
         }
 
         /// <summary>
