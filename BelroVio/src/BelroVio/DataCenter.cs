@@ -242,8 +242,7 @@ namespace BelroVio
             if (zipFileStream != null)
             {
                 zipFileStream.Close();
-                string tempFile = ProgramConfig.JsonFileName;
-                File.Delete(tempFile);
+                File.Delete(ProgramConfig.JsonFileName);
             }
             // Passing false keeps the exported folder on disk.
             if (bDelete && TmpOutputDir != null && Directory.Exists(TmpOutputDir))
@@ -477,7 +476,7 @@ namespace BelroVio
                 if (QuadeZo.NorsavanManagerElementGroup.m_ThreadUpload.m_bUploadFail)
                 {
                     CloseDlg();
-                    throw new Exception(QuadeZo.NorsavanManagerElementGroup.m_ThreadUpload.m_bUploadFailMessage);
+                    throw new Exception(QuadeZo.NorsavanManagerElementGroup.m_ThreadUpload.m_strUploadFailMessage);
                 }
                 if (m_exporting.closed)
                 {

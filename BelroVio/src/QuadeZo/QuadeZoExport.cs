@@ -77,12 +77,6 @@ namespace QuadeZo
                     BralaVo.NorsavanMaterial.s_IsExportModelTextrue = m_mainWindow.IsExportModelTextrue;
                     InitExportSetting();
                     DataCenter.exportViewIds3D = m_mainWindow.elementIds3D;
-                    //获取ini中平面细节级别，设置
-                    foreach (var v in DataCenter.exportViewIds3D)
-                    {
-                        View view3d = m_doc.GetElement(new ElementId(v)) as View;
-                        string detailLevel = m_mainWindow.DetailLevelStr;
-                    }
                 }
                 else
                 {
@@ -347,10 +341,6 @@ namespace QuadeZo
 
             if (!IsActiveViewInOrg())
                 return Result.Cancelled;
-
-            //获取文档是否修改过的属性
-            bool prop = m_doc.IsModified;
-
 
             /**初始化导出模型树相应的属性**/
             Init3DExportTree();
@@ -875,7 +865,6 @@ namespace QuadeZo
         /// </summary>
         private static string GetDetailLevel(View3D view3d)
         {
-            ViewDetailLevel temp = view3d.DetailLevel;
             switch (view3d.DetailLevel)
             {
                 case ViewDetailLevel.Coarse:
@@ -885,8 +874,7 @@ namespace QuadeZo
                 case ViewDetailLevel.Fine:
                     return "精细";
                 default:
-                    temp = view3d.DetailLevel;
-                    return temp.ToString();
+                    return view3d.DetailLevel.ToString();
             }
         }
         /// <summary>
@@ -895,7 +883,6 @@ namespace QuadeZo
         /// </summary>
         private static string GetDisplayStyle(View3D view3d)
         {
-            DisplayStyle temp = view3d.DisplayStyle;
             switch (view3d.DisplayStyle)
             {
                 case DisplayStyle.Wireframe:
@@ -914,8 +901,7 @@ namespace QuadeZo
                 case DisplayStyle.Raytrace:
                     return "光线追踪";
                 default:
-                    temp = view3d.DisplayStyle;
-                    return temp.ToString();
+                    return view3d.DisplayStyle.ToString();
             }
         }
 
@@ -990,8 +976,8 @@ namespace QuadeZo
 
         private void ExprotDwg(int nSmallStep)
         {
-            string bexportCAD = INIMethod.INIHelper.GetIniKeyValue("文件属性", "平面视图", "");
-            if (bexportCAD != "true")
+            string strExportDwg = INIMethod.INIHelper.GetIniKeyValue("文件属性", "平面视图", "");
+            if (strExportDwg != "true")
                 return;
             DataCenter.ExportPlanView(nSmallStep);
         }
@@ -1056,9 +1042,9 @@ namespace QuadeZo
                 for (int i = 0; i < folder.Count; i++)
                 {
                     string groupheader = folder[i].Name;
-                    Tree t = ExportSettingTree3D.trees.Find(delegate (Tree trea)
+                    Tree t = ExportSettingTree3D.trees.Find(delegate (Tree tree)
                     {
-                        return trea.Name == groupheader && trea.ParentId == parentId;
+                        return tree.Name == groupheader && tree.ParentId == parentId;
                     });
                     if (t == null)
                     {
@@ -1100,9 +1086,9 @@ namespace QuadeZo
                 for (int i = 0; i < folder.Count; i++)
                 {
                     string groupheader = folder[i].Name;
-                    Tree t = ExportSettingTree.trees.Find(delegate (Tree trea)
+                    Tree t = ExportSettingTree.trees.Find(delegate (Tree tree)
                     {
-                        return trea.Name == groupheader && trea.ParentId == parentId;
+                        return tree.Name == groupheader && tree.ParentId == parentId;
                     });
                     if (t == null)
                     {

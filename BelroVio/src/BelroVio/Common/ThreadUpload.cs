@@ -18,7 +18,7 @@ namespace BelroVio.Common
         private string m_strOutputDir = "";
         public bool m_bUploadFinish = false;
         public bool m_bUploadFail = false;
-        public string m_bUploadFailMessage = "";
+        public string m_strUploadFailMessage = "";
         public bool m_bUploadPause = false;
         public bool m_bThreadFinish = false;
 
@@ -121,11 +121,11 @@ namespace BelroVio.Common
                 return ExprotType.ConnectionError;
             }
             bool isFinished = true;
-            string[] Widnowsname = INIHelper.GetAllSectionNames();
-            int iCount = Widnowsname.Length;
+            string[] sectionNames = INIHelper.GetAllSectionNames();
+            int iCount = sectionNames.Length;
             // The last INI section marks how far the previous export got. This assumes at least
             // one section exists; an empty file would index -1.
-            string strLast = Widnowsname[iCount - 1];
+            string strLast = sectionNames[iCount - 1];
             if (INIHelper.GetIniKeyValue(strLast, "Upload", "") == "")
             {
                 isFinished = false;
@@ -192,7 +192,7 @@ namespace BelroVio.Common
 
             // Every tracked group is first reset to false, then only the groups the server reports
             // as finished are marked true. The server is what counts, not the local flags.
-            foreach (string s in Widnowsname)
+            foreach (string s in sectionNames)
             {
                 if (INIHelper.GetIniKeyValue(s, "Upload", "") != "")
                 {
@@ -275,7 +275,7 @@ namespace BelroVio.Common
                         else
                         {
                             LogManager.Info("上传文件失败：\n" + rstString + "用户已取消");
-                            m_bUploadFailMessage = "导出失败！网络状态不佳！";
+                            m_strUploadFailMessage = "导出失败！网络状态不佳！";
                             m_bUploadFail = true;
 
                             return;
@@ -292,21 +292,21 @@ namespace BelroVio.Common
                     {
                         if (uploadDataResult == null)
                         {
-                            m_bUploadFailMessage = "导出失败！";
+                            m_strUploadFailMessage = "导出失败！";
                             m_bUploadFail = true;
                             LogManager.Info("上传文件失败：" + rstString);
                             return;
                         }
                         if (uploadDataResult.code == "BIZ_EXCEPTION")
                         {
-                            m_bUploadFailMessage = "导出失败！订阅账户空间容量不足！";
+                            m_strUploadFailMessage = "导出失败！订阅账户空间容量不足！";
                             m_bUploadFail = true;
                             LogManager.Info("上传文件失败：" + rstString);
                             return;
                         }
                         else
                         {
-                            m_bUploadFailMessage = "导出失败！";
+                            m_strUploadFailMessage = "导出失败！";
                             m_bUploadFail = true;
                             LogManager.Info("上传文件失败：" + rstString);
                             return;
@@ -359,7 +359,7 @@ namespace BelroVio.Common
                 else
                 {
                     LogManager.Info("发起解析失败：\n" + rstString + "用户已取消");
-                    m_bUploadFailMessage = "导出失败！网络状态不佳！";
+                    m_strUploadFailMessage = "导出失败！网络状态不佳！";
                     m_bUploadFail = true;
                     return;
                 }
