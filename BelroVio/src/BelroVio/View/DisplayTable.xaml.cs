@@ -60,15 +60,14 @@ namespace BelroVio.View
             {
                 return;
             }
-            DataTable data = ds;
-            _dt = data.Clone();
+            _dt = ds.Clone();
 
             grdList = grd;
             // Num is the page size; zero makes SetMaxIndex divide by zero.
             pageNum = Num;
             pIndex = 1;
 
-            foreach (DataRow item in data.Rows)
+            foreach (DataRow item in ds.Rows)
             {
                 _dt.ImportRow(item);
             }
@@ -93,8 +92,7 @@ namespace BelroVio.View
         {
             try
             {
-                DataTable ds = new DataTable();
-                ds = _dt.Clone();
+                DataTable ds = _dt.Clone();
                 int indexS = pageNum * (pIndex - 1);
                 indexS = indexS > 0 ? indexS : 0;
                 if (_dt.Rows.Count >= (pageNum * pIndex))
@@ -159,14 +157,14 @@ namespace BelroVio.View
                 btnLast.IsEnabled = true;
             }
 
-            int why = pIndex - 2 > 0 ? pIndex - 2 : 1;
-            int wherehy = why + 4 > MaxIndex ? MaxIndex : why + 4;
+            int firstPage = pIndex - 2 > 0 ? pIndex - 2 : 1;
+            int lastPage = firstPage + 4 > MaxIndex ? MaxIndex : firstPage + 4;
 
             // Children and columns are both cleared, so each number goes into its own new column.
             grid.Children.Clear();
             grid.ColumnDefinitions.Clear();
 
-            for (int i = why; i <= wherehy; i++)
+            for (int i = firstPage; i <= lastPage; i++)
             {
                 ColumnDefinition columnDefinition = new ColumnDefinition();
                 grid.ColumnDefinitions.Add(columnDefinition);
@@ -263,17 +261,17 @@ namespace BelroVio.View
         /// </summary>
         private void SetMaxIndex()
         {
-            int ss = _dt.Rows.Count / pageNum;
-            if (_dt.Rows.Count != ss * pageNum)
+            int pageCount = _dt.Rows.Count / pageNum;
+            if (_dt.Rows.Count != pageCount * pageNum)
             {
                 // Integer division never exceeds the true quotient, so the decrement branch does
                 // not run for positive counts.
-                if (_dt.Rows.Count < ss * pageNum)
-                    ss--;
+                if (_dt.Rows.Count < pageCount * pageNum)
+                    pageCount--;
                 else
-                    ss++;
+                    pageCount++;
             }
-            MaxIndex = ss;
+            MaxIndex = pageCount;
             allNum = _dt.Rows.Count;
         }
 
@@ -315,7 +313,7 @@ namespace BelroVio.View
                 return;
             }
 
-            int page = int.Parse(tb.Text.ToString());
+            int page = int.Parse(tb.Text);
 
             pIndex = page;
             // Clamps to the range 1 to MaxIndex.
@@ -338,24 +336,24 @@ namespace BelroVio.View
 
         private void tbl_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            Grid grid1 = sender as Grid;
+            Grid pageGrid = sender as Grid;
             TextBlock tb = (sender as Grid).Children.Cast<UIElement>().First() as System.Windows.Controls.TextBlock;
             BrushConverter converter = new System.Windows.Media.BrushConverter();
             tb.Foreground = (System.Windows.Media.Brush)converter.ConvertFrom("#FF2878FF");
             tb.FontWeight = FontWeights.Bold;
             BitmapImage blueImage = new BitmapImage(new Uri("pack://application:,,,/BelroVio;component/Resources/NumberBorder.png"));
-            grid1.Background = new ImageBrush(blueImage);
+            pageGrid.Background = new ImageBrush(blueImage);
         }
 
         private void tbl_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            Grid grid1 = sender as Grid;
+            Grid pageGrid = sender as Grid;
             TextBlock tb = (sender as Grid).Children.Cast<UIElement>().First() as System.Windows.Controls.TextBlock;
             BrushConverter converter = new System.Windows.Media.BrushConverter();
             tb.Foreground = (System.Windows.Media.Brush)converter.ConvertFrom("#FF999999");
             tb.FontWeight = FontWeights.Normal;
             BitmapImage grayImage = new BitmapImage(new Uri("pack://application:,,,/BelroVio;component/Resources/NumberBorder-gray.png"));
-            grid1.Background = new ImageBrush(grayImage);
+            pageGrid.Background = new ImageBrush(grayImage);
         }
 
         public static bool IsNumber(string valString)

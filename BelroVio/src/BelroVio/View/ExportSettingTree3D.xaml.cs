@@ -107,16 +107,16 @@ namespace BelroVio.View
         /// </summary>
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            bool flag = true;
+            bool noneChecked = true;
             foreach (TreeViewModel item in ItemsSourceData)
             {
                 if(item.IsChecked !=false)
                 {
-                    flag = false;
+                    noneChecked = false;
                     break;
                 }
             }
-            if(flag)
+            if(noneChecked)
             {
                 warningText.Visibility = Visibility.Visible;
             }

@@ -124,8 +124,8 @@ namespace BelroVio.View
             }
             else
             {
-                string data = "";
-                var cancelParseResult = BelroVio.Common.NetMethods.Cancel(ref data);
+                string message = "";
+                var cancelParseResult = BelroVio.Common.NetMethods.Cancel(ref message);
 
                 if (cancelParseResult == null || cancelParseResult.code != "SUCCESS")
                 {

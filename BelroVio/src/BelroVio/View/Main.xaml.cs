@@ -196,16 +196,16 @@ namespace BelroVio.View
             if (DataCenter.m_bIsLocalExprot && pathBox.Text == "")
             {
                 warningText2.Visibility = Visibility.Visible;
-                BrushConverter Color = new BrushConverter();
-                pathBox.BorderBrush = (Brush)Color.ConvertFrom("#FFF65555");
+                BrushConverter converter = new BrushConverter();
+                pathBox.BorderBrush = (Brush)converter.ConvertFrom("#FFF65555");
                 return;
             }
             if (modelName.Text.Trim() == "")
             {
                 warningText1.Text = "模型名称不能为空！";
                 warningText1.Visibility = Visibility.Visible;
-                BrushConverter Color = new BrushConverter();
-                modelName.BorderBrush = (Brush)Color.ConvertFrom("#FFF65555");
+                BrushConverter converter = new BrushConverter();
+                modelName.BorderBrush = (Brush)converter.ConvertFrom("#FFF65555");
                 return;
             }
             // These are the characters that Windows does not allow in file names, and the name is
@@ -222,17 +222,17 @@ namespace BelroVio.View
             {
                 warningText1.Text = "文件名不能包含任何下列字符 /\\?*:|\" <> ";
                 warningText1.Visibility = Visibility.Visible;
-                BrushConverter Color = new BrushConverter();
-                modelName.BorderBrush = (Brush)Color.ConvertFrom("#FFF65555");
+                BrushConverter converter = new BrushConverter();
+                modelName.BorderBrush = (Brush)converter.ConvertFrom("#FFF65555");
                 return;
             }
             //导出确定界面
-            Confirm textWindow = new Confirm(this);
-            textWindow.Owner = this;
-            DataCenter.openingWindows.Add(textWindow);
-            textWindow.ShowDialog();
-            DataCenter.openingWindows.Remove(textWindow);
-            if (textWindow.state == Confirm.State.Export)
+            Confirm confirmWindow = new Confirm(this);
+            confirmWindow.Owner = this;
+            DataCenter.openingWindows.Add(confirmWindow);
+            confirmWindow.ShowDialog();
+            DataCenter.openingWindows.Remove(confirmWindow);
+            if (confirmWindow.state == Confirm.State.Export)
             {
                 if (DataCenter.m_bIsLocalExprot)
                 {
@@ -273,8 +273,8 @@ namespace BelroVio.View
             levelSetting.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             DataCenter.openingWindows.Add(levelSetting);
             levelSetting.hintText.Visibility = Visibility.Hidden;
-            BrushConverter Color = new BrushConverter();
-            levelSetting.offsetBox.BorderBrush = (Brush)Color.ConvertFrom("#FFABADB3");
+            BrushConverter converter = new BrushConverter();
+            levelSetting.offsetBox.BorderBrush = (Brush)converter.ConvertFrom("#FFABADB3");
             levelSetting.ShowDialog();
             DataCenter.openingWindows.Remove(levelSetting);
             DataCenter.levelSettingOption1 = levelSetting.typeSelection1;
@@ -453,18 +453,18 @@ namespace BelroVio.View
             hasChangePath = true;
 
             pathBox.Text = path;
-            BrushConverter Color = new BrushConverter();
+            BrushConverter converter = new BrushConverter();
             // Choosing a path clears the empty-path warning and restores the normal border.
             warningText2.Visibility = Visibility.Hidden;
-            pathBox.BorderBrush = (Brush)Color.ConvertFrom("#FFCCCCCC");
+            pathBox.BorderBrush = (Brush)converter.ConvertFrom("#FFCCCCCC");
 
         }
 
         private void ModelName_GotFocus(object sender, RoutedEventArgs e)
         {
             warningText1.Visibility = Visibility.Hidden;
-            BrushConverter Color = new BrushConverter();
-            modelName.BorderBrush = (Brush)Color.ConvertFrom("#FFCCCCCC");
+            BrushConverter converter = new BrushConverter();
+            modelName.BorderBrush = (Brush)converter.ConvertFrom("#FFCCCCCC");
         }
 
         #region 查看视图层级、显示样式
