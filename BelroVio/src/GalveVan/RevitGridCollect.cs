@@ -94,12 +94,12 @@ namespace GalveVan
             foreach (RevitGridInfo info in lstGrid)
             {
                 //返回的Json文件节点为空
-                JObject jobject2 = new JObject();
+                JObject gridObject = new JObject();
                 //把写入后的节点保存到总节点
                 string key = info.id.IntegerValue.ToString();
                 // Keys stay unique only because Add rejects repeated ids; JObject.Add throws on a
                 // duplicate property name.
-                jobject.Add(key, jobject2);
+                jobject.Add(key, gridObject);
             }
 
             try

@@ -47,8 +47,8 @@ namespace GalveVan
         public void SetDoc(Document doc) { m_doc = doc; }
         public void GetBrowserData(Document doc)
         {
-            FilteredElementCollector felem1 = new FilteredElementCollector(doc);
-            List<Element> ListEle = felem1.OfClass(typeof(MEPSystem)).ToElements().ToList();
+            FilteredElementCollector collector = new FilteredElementCollector(doc);
+            List<Element> ListEle = collector.OfClass(typeof(MEPSystem)).ToElements().ToList();
 
             foreach (Element slElem in ListEle)
             {
@@ -62,13 +62,13 @@ namespace GalveVan
                 string strAttr03 = "";      // --                    -e- 电气-负荷=电路号
                 string strAttr04 = slElem.Name;     // 构建系统、电气-负荷命名  暖通构建系统是个空格，防止空白添加到最终节点中
 
-                if ((int)categoryType == (int)BuiltInCategory.OST_DuctSystem)
+                if (categoryType == BuiltInCategory.OST_DuctSystem)
                 {
                     setElement = ((Autodesk.Revit.DB.Mechanical.MechanicalSystem)slElem).DuctNetwork;
                     strAttr01 = "机械";
                     strAttr03 = slElem.get_Parameter(BuiltInParameter.RBS_SYSTEM_CLASSIFICATION_PARAM).AsValueString();//获取系统分类
                 }
-                else if ((int)categoryType == (int)BuiltInCategory.OST_PipingSystem)
+                else if (categoryType == BuiltInCategory.OST_PipingSystem)
                 {
                     setElement = ((Autodesk.Revit.DB.Plumbing.PipingSystem)slElem).PipingNetwork;
                     strAttr01 = "管道";
@@ -84,7 +84,7 @@ namespace GalveVan
                 }
                 else
                 {
-                    if ((int)categoryType == (int)BuiltInCategory.OST_ElectricalCircuit)
+                    if (categoryType == BuiltInCategory.OST_ElectricalCircuit)
                     {
                         Autodesk.Revit.DB.Electrical.ElectricalSystem electricalSystem = (slElem as Autodesk.Revit.DB.Electrical.ElectricalSystem);
                         // Any exception while reading the circuit's elements or parameters skips

@@ -121,20 +121,20 @@ namespace GalveVan
             }
             else if (node.childs != null && node.childs.Count > 0)
             {
-                var haved = false;
+                var hasValue = false;
                 JObject objSubTree = new JObject();
-                // Every child is visited even after one succeeds. haved only records whether any
+                // Every child is visited even after one succeeds. hasValue only records whether any
                 // child wrote something, so groups with no collected IDs add no key.
                 for (int i = 0; i < node.childs.Count; i++)
                 {
                     var res = VisitTree(node.GetChild(i), ref objSubTree);
-                    if (!haved)
+                    if (!hasValue)
                     {
-                        haved = res;
+                        hasValue = res;
                     }
                 }
 
-                if (haved)
+                if (hasValue)
                 {
                     // A node with null content does not nest. It replaces the caller's object with
                     // its subtree, which is why objJson is passed by ref. If nothing was
@@ -149,7 +149,7 @@ namespace GalveVan
                     }
                 }
 
-                return haved;
+                return hasValue;
 
             }
             else
@@ -207,7 +207,7 @@ namespace GalveVan
             JObject objIns = new JObject();
             JArray arrSubId = new JArray();
             objIns["key"] = newEle.Id.ToString();
-            objIns["name"] = ((newEle as FamilyInstance).Symbol as ElementType).FamilyName + ":" + newEle.Name;
+            objIns["name"] = (newEle as FamilyInstance).Symbol.FamilyName + ":" + newEle.Name;
 
             // Callers pass only FamilyInstance elements, so these casts rely on that.
             ICollection<ElementId> subs_ids = (newEle as FamilyInstance).GetSubComponentIds();
@@ -249,34 +249,34 @@ namespace GalveVan
         public void InsertParts(Document doc, ref JObject obj)
         {
             var listPart = new FilteredElementCollector(doc).OfClass(typeof(AssemblyInstance)).ToElements();
-            JObject obj1 = null;
-            foreach (Element ele1 in listPart)
+            JObject parts = null;
+            foreach (Element assemblyElement in listPart)
             {
-                // obj1 is created lazily so that "部件" appears only when the document has at least
+                // parts is created lazily so that "部件" appears only when the document has at least
                 // one assembly.
-                if (obj1 == null)
+                if (parts == null)
                 {
-                    obj1 = new JObject();
+                    parts = new JObject();
                 }
 
-                AssemblyInstance assIns = (AssemblyInstance)ele1;
+                AssemblyInstance assIns = (AssemblyInstance)assemblyElement;
                 JArray arrObject = new JArray();
                 // Assemblies are grouped by name. Two instances named "A" produce
                 // {"A":[{"key":"7","A":[...]},{"key":"9","A":[...]}]}.
-                JToken findToken = obj1.GetValue(ele1.Name);
+                JToken findToken = parts.GetValue(assemblyElement.Name);
                 if (findToken == null)
                 {
-                    obj1[ele1.Name] = arrObject;
+                    parts[assemblyElement.Name] = arrObject;
                 }
                 else
                 {
                     arrObject = (JArray)findToken;
                 }
-                JObject obj2 = new JObject();
-                arrObject.Add(obj2);
+                JObject assemblyObject = new JObject();
+                arrObject.Add(assemblyObject);
                 JArray arrInstance = new JArray();
-                obj2["key"] = ele1.Id.ToString();
-                obj2[ele1.Name] = arrInstance;
+                assemblyObject["key"] = assemblyElement.Id.ToString();
+                assemblyObject[assemblyElement.Name] = arrInstance;
                 ICollection<ElementId> assInsElementIds = assIns.GetMemberIds();
                 foreach (ElementId idIns in assInsElementIds)
                 {
@@ -292,9 +292,9 @@ namespace GalveVan
                 }
             }
 
-            if (obj1 != null)
+            if (parts != null)
             {
-                obj.Add("部件", obj1);
+                obj.Add("部件", parts);
             }
         }
 
