@@ -260,9 +260,9 @@ namespace BelroVio
         /// <returns></returns>
         public static string SetFileDir()
         {
-            string path1 = Path.GetTempPath();
-            int index = path1.IndexOf("Temp");
-            string rootFolder = path1.Substring(0, index + 4);
+            string tempPath = Path.GetTempPath();
+            int index = tempPath.IndexOf("Temp");
+            string rootFolder = tempPath.Substring(0, index + 4);
 
             // Local and upload exports use separate folders, so clearing one never removes the
             // other's files.

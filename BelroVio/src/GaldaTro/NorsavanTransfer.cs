@@ -225,7 +225,7 @@ namespace GaldaTro
         /// </summary>
         public static void CalculateUV(IList<XYZ> MeshVertices, XYZ normal, List<UV> UVs)
         {
-            List<UV> uvs1 = new List<UV>();
+            List<UV> vertexUVs = new List<UV>();
             var u = 0.0;
             var minU = 0.0;
             var v = 0.0;
@@ -327,12 +327,12 @@ namespace GaldaTro
                         minV = y;
                     }
                 }
-                uvs1.Add(new UV(x, y));//根据上面的值填充至UV数组
+                vertexUVs.Add(new UV(x, y));//根据上面的值填充至UV数组
             }
 
             for (int i = 0; i < MeshVertices.Count - 1; i++)
             {
-                UVs.Add(uvs1[i]);
+                UVs.Add(vertexUVs[i]);
             }
 
             UVs.Add(UV.Zero);

@@ -1059,7 +1059,7 @@ namespace QuadeZo
                 }
                 // The label is the title text after the first colon; a title without a colon
                 // throws here.
-                ExportSettingTree3D.trees.Add(new Tree(id, v.Title.ToString().Split(Convert.ToChar(":"))[1],parentId,element.Id.IntegerValue));
+                ExportSettingTree3D.trees.Add(new Tree(id, v.Title.Split(Convert.ToChar(":"))[1],parentId,element.Id.IntegerValue));
                 id++;
             }
         }
@@ -1101,7 +1101,7 @@ namespace QuadeZo
                         parentId = t.Id;
                     }
                 }
-                ExportSettingTree.trees.Add(new Tree(id, v.Title.ToString().Split(Convert.ToChar(":"))[1], parentId, element.Id.IntegerValue));
+                ExportSettingTree.trees.Add(new Tree(id, v.Title.Split(Convert.ToChar(":"))[1], parentId, element.Id.IntegerValue));
                 id++;
             }
         }

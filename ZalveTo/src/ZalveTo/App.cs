@@ -117,7 +117,7 @@ namespace ZalveTo
 
                 return System.Windows.Media.Imaging.BitmapFrame.Create(a.GetManifestResourceStream(
                    string.Format("{0}.Resources.{1}",
-                    a.GetName().Name.ToString(),  // the namespace of your currently executing assembly
+                    a.GetName().Name,  // the namespace of your currently executing assembly
                   name)));
 
             }

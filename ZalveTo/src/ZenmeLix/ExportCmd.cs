@@ -21,8 +21,8 @@ namespace ZenmeLix
             ZalveTo.Warning warningWindow;
             try
             {
-                string message2 = "";
-                ZalveTo.App.NorsavanErrorCode errCode = ZalveTo.App.UpdateDll(commandData.Application, ref message2);
+                string updateMessage = "";
+                ZalveTo.App.NorsavanErrorCode errCode = ZalveTo.App.UpdateDll(commandData.Application, ref updateMessage);
 
                 switch (errCode)
                 {
@@ -41,21 +41,21 @@ namespace ZenmeLix
                         break;
                     case ZalveTo.App.NorsavanErrorCode.eServiceError:
                         {
-                            warningWindow = new ZalveTo.Warning(0, "插件更新服务暂时无法访问，请稍后重试\n" + message2);
+                            warningWindow = new ZalveTo.Warning(0, "插件更新服务暂时无法访问，请稍后重试\n" + updateMessage);
                         }
                         break;
                     case ZalveTo.App.NorsavanErrorCode.eCopyFileError:
                         {
-                            warningWindow = new ZalveTo.Warning(0, "拷贝文件发生错误，需要重启Revit\n" + message2);
+                            warningWindow = new ZalveTo.Warning(0, "拷贝文件发生错误，需要重启Revit\n" + updateMessage);
                         }
                         break;
                     case ZalveTo.App.NorsavanErrorCode.eZipError:
                         {
-                            warningWindow = new ZalveTo.Warning(0, "解压失败\n" + message2);
+                            warningWindow = new ZalveTo.Warning(0, "解压失败\n" + updateMessage);
                         }
                         break;
                     default:
-                        warningWindow = new ZalveTo.Warning(0, "自动更新出错\n" + message2);
+                        warningWindow = new ZalveTo.Warning(0, "自动更新出错\n" + updateMessage);
                         break;
                 }
             }
