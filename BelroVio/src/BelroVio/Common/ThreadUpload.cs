@@ -85,14 +85,14 @@ namespace BelroVio.Common
             // closing the dialog exits.
             if (INIHelper.GetIniKeyValue("文件属性", "修改时间") != new FileInfo(doc.PathName).LastWriteTime.ToString() || doc.IsModified)
             {
-                View.Warning _warning = new View.Warning(7, "是否要将修改保存到" + DataCenter.modelName + "，并继续导出？");
-                _warning.ShowDialog();
-                if (_warning.confirm)
+                View.Warning warning = new View.Warning(7, "是否要将修改保存到" + DataCenter.modelName + "，并继续导出？");
+                warning.ShowDialog();
+                if (warning.confirm)
                 {
                     doc.Save();
                     return ExprotType.Restart; //刷新
                 }
-                if (_warning.cancel)
+                if (warning.cancel)
                 {
                     doc.Save();
                     return ExprotType.FileChange;
@@ -114,10 +114,10 @@ namespace BelroVio.Common
                 {
                     rstString = "获取上传进度失败！";
                 }
-                View.Warning _warning = new View.Warning(3, rstString);
-                DataCenter.openingWindows.Add(_warning);
-                _warning.ShowDialog();
-                DataCenter.openingWindows.Remove(_warning);
+                View.Warning warning = new View.Warning(3, rstString);
+                DataCenter.openingWindows.Add(warning);
+                warning.ShowDialog();
+                DataCenter.openingWindows.Remove(warning);
                 return ExprotType.ConnectionError;
             }
             bool isFinished = true;
