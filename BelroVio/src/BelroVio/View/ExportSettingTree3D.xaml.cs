@@ -76,27 +76,27 @@ namespace BelroVio.View
         /// </summary>
         private TreeViewModel RecursiveAddChildren<TSource, TId>(TreeViewModel parent, IEnumerable<TSource> itemsArray, Func<TSource, string> captionSelector, Func<TSource, TId> idSelector, Func<TSource, TId> parentIdSelector, Func<TSource, TId> viewIdSelector)
         {
-            foreach (var root in itemsArray.Where(a => parent.Id.Equals(parentIdSelector(a))))
+            foreach (var child in itemsArray.Where(a => parent.Id.Equals(parentIdSelector(a))))
             {
-                var tree = new TreeViewModel();
-                tree.Caption = captionSelector(root);
-                tree.Id = idSelector(root);
-                tree.ViewId = viewIdSelector(root);
-                tree.Tag = root;
-                tree.TagType = root.GetType();
-                tree.Parent = parent;
-                tree.IsExpanded = true;
-                parent.Children.Add(tree);
-                if ((int)tree.ViewId == default3DView)
+                var node = new TreeViewModel();
+                node.Caption = captionSelector(child);
+                node.Id = idSelector(child);
+                node.ViewId = viewIdSelector(child);
+                node.Tag = child;
+                node.TagType = child.GetType();
+                node.Parent = parent;
+                node.IsExpanded = true;
+                parent.Children.Add(node);
+                if ((int)node.ViewId == default3DView)
                 {
-                    tree.IsChecked = true;
+                    node.IsChecked = true;
                 }
                 else
                 {
-                    tree.IsChecked = false;
+                    node.IsChecked = false;
                 }
 
-                RecursiveAddChildren(tree, itemsArray, captionSelector, idSelector, parentIdSelector, viewIdSelector);
+                RecursiveAddChildren(node, itemsArray, captionSelector, idSelector, parentIdSelector, viewIdSelector);
             }
             return parent;
         }
